@@ -1,0 +1,66 @@
+namespace DeploymentTool
+{
+    public static class Constants
+    {
+        #region Max sizes
+
+        /// <summary>
+        /// Old devices accept names of at most 15 characters.
+        /// </summary>
+        public const int MaxNameLengthOldDevices = 15;
+
+        #endregion
+
+        #region AddDevices response codes
+        
+        /// <summary>
+        /// These are key and value strings exchanged with the device's AddDevices call, so they
+        /// must match the device exactly.
+        /// </summary>
+        public const string AddDevices_RetValues_Success = "success";
+        public const string AddDevices_RetValues_FailReason = "failReason";
+        public const string AddDevices_RetValues_Duplicate = "duplicate";
+        public const string AddDevices_RetValues_Valid = "valid";
+        public const string AddDevices_RetValues_OutOfRange = "outOfRange";
+
+        public const string AddDevices_Errors_TooManyCameras = "too_many_cameras";
+        public const string AddDevices_Errors_ConfigLocked = "config_locked";
+        public const string AddDevices_Errors_UnsupportedModel = "unsupported_model";
+        public const string AddDevices_Errors_NotAuthorized = "not_authorized";
+        public const string AddDevices_Errors_NotReachable = "not_reachable";
+        public const string AddDevices_Errors_AlreadyAdded = "already_added";
+        public const string AddDevices_Errors_OutOfRange = "out_of_range";
+
+        #endregion
+
+        #region Mac addresses
+
+        /// <summary>
+        /// These are vendor prefixes of virtual network adapters, compared as colon-separated
+        /// uppercase strings.
+        /// </summary>
+        public const string VmWarePhysicalAddress1 = "00:05:69";
+        public const string VmWarePhysicalAddress2 = "00:0C:29";
+        public const string VmWarePhysicalAddress3 = "00:50:56";
+        public const string ParallelsPhysicalAddress = "00:1C:42";
+        public const string MicrosoftVirtualPCPhysicalAddress = "00:03:FF";
+        public const string VirtualIronPhysicalAddress = "00:0F:4B";
+        public const string RedHatPhysicalAddress = "00:16:3E";
+        public const string VirtualBoxPhysicalAddress = "08:00:27";
+        public const string VirtualBoxPhysicalAddress2 = "0A:00:27";
+        /// <summary>
+        /// This is a prefix for placeholder MACs given to Onvif devices whose real MAC is not yet
+        /// known.
+        /// </summary>
+        public const string FakeMacAddressPrefixOnvif = "Onvif_";
+
+        /// <summary>
+        /// 169.254 is the IPv4 link-local range.
+        /// </summary>
+        public static string LLA_ADDRESS = "169.254";
+
+        public static string DiscoveryProtocol_Vivotek = "Vivotek-Discovery";
+
+        #endregion
+    }
+}
