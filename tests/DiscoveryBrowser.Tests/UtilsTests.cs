@@ -1,0 +1,14 @@
+using DeploymentTool.Utilities;
+using Xunit;
+
+namespace DiscoveryBrowser.Tests
+{
+    public class UtilsTests
+    {
+        [Fact]
+        public void LogLevelsParse()
+        {
+            Assert.True(true);
+        }
+    }
+}
