@@ -4,7 +4,6 @@ using System.Linq;
 using System.Windows;
 using System.Windows.Data;
 using System.Windows.Markup;
-using Telerik.Windows.Controls.GridView;
 using DeploymentTool.Utilities;
 
 namespace DeploymentTool.Converters

@@ -1,3 +1,5 @@
+using GalaSoft.MvvmLight.Messaging;
+
 namespace DeploymentTool.Messages
 {
     /// <summary>

@@ -1,3 +1,4 @@
+using GalaSoft.MvvmLight.Messaging;
 using DeploymentTool.Enums;
 using DeploymentTool.Utilities;
 

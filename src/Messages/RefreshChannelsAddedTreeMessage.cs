@@ -1,3 +1,4 @@
+using GalaSoft.MvvmLight.Messaging;
 using System.Collections.ObjectModel;
 
 namespace DeploymentTool.Messages

@@ -1,6 +1,5 @@
 using System;
 using DeploymentTool.Connection;
-using DeploymentTool.Models;
 using DeploymentTool.Utilities;
 
 namespace DeploymentTool.Operations

@@ -1,7 +1,6 @@
 using System.Windows;
 using Microsoft.Win32;
 using System;
-using LogLevels = Common.LogLevels;
 
 namespace DeploymentTool.Utilities
     //derived from https://msdn.microsoft.com/en-us/library/w3e22w60(v=vs.100).aspx

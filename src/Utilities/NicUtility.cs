@@ -306,7 +306,7 @@ namespace DeploymentTool.Utilities
                             var result = await Connection.SendSetPasswordCommand(c.Device, c.Username, c.Password, c.NewPassword);
                             switch (result)
                             {
-                                case LastConnectionError.NoError:
+                                case LastConnectionError.None:
                                     // The flag is cleared only on success, so later parameter
                                     // builds send the given credentials.
                                     c.Device.IsFirstLogin = false;

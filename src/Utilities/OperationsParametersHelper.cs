@@ -144,7 +144,7 @@ namespace DeploymentTool.Utilities
                     { "upgradeGuid",    upgradeGuid },
                     { "chunkSize",      chunkLength.ToString() },
                     { "chunkNumber",    chunkNumber.ToString() },
-                    { "finalChunk",     finalChunk.BoolToString()
+                    { "finalChunk",     NetCamMng.BoolToString(finalChunk)
                 },                };
         }
         /// <summary>

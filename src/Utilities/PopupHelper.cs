@@ -7,10 +7,6 @@ using Telerik.Windows.Controls;
 using DeploymentTool.Enums;
 using System;
 using System.Collections.Generic;
-using ZensaLix.ApplicationPackage;
-using CameraConfigurators.DeviceTypeConfigurator;
-using DeploymentTool.ViewModel.Authentication;
-using DeploymentTool.Services;
 
 namespace DeploymentTool.Utilities
 {

@@ -16,17 +16,12 @@ using System.Threading.Tasks;
 using System.Windows;
 using System.Xml;
 using System.Xml.Linq;
-using DeploymentTool.Commands;
 using DeploymentTool.Enums;
 using DeploymentTool.Localization;
-using DeploymentTool.Models;
-using DeploymentTool.ViewModels;
 using ZensaLix.DeploymentTool.UI.Theme.Icons;
 using Microsoft.Win32;
 using Ionic.Zip;
 using Newtonsoft.Json.Linq;
-using DeploymentTool.DBTPackages;
-using CameraConfigurators.Common.Enums;
 using CommonServiceLocator;
 using DeploymentTool.Utilities;
 using CameraConfigurators.Common;
@@ -565,7 +560,7 @@ namespace DeploymentTool.Utilities
         /// </summary>
         /// <param name="ip">string to check</param>
         /// <returns></returns>
-        public static bool IsValidIP(string ip)
+        public static bool IsValidIP(this string ip)
         {
             // Null is treated as valid, so an empty optional field passes. Callers that need a
             // value must check for null themselves.
@@ -592,7 +587,7 @@ namespace DeploymentTool.Utilities
         /// <param name="ipAddress">IP to check</param>
         /// <param name="netmask">net mask</param>
         /// <returns></returns>
-        public static bool IsValidIP(string ipAddress, string netmask)
+        public static bool IsValidIP(this string ipAddress, string netmask)
         {
             System.Net.IPAddress ipMask;
             if (!IPAddress.TryParse(netmask, out ipMask))
@@ -723,7 +718,7 @@ namespace DeploymentTool.Utilities
         /// </summary>
         /// <param name="sm">string to validate</param>
         /// <returns></returns>
-        public static bool IsValidSubnet(string sm)
+        public static bool IsValidSubnet(this string sm)
         {
             if (string.IsNullOrEmpty(sm)) {
                 return false;
@@ -1057,7 +1052,7 @@ namespace DeploymentTool.Utilities
         /// Lists the states that mean nothing is in progress, namely idle, done, and the three
         /// conflict results. Every other state, including any new enum value, counts as running.
         /// </summary>
-        public static bool IsOperationRunning(DeviceStatus status)
+        public static bool IsOperationRunning(this DeviceStatus status)
         {
             switch (status)
             {

@@ -1,8 +1,7 @@
-using DeploymentTool.Models;
 using System.Collections.Generic;
 using System.Linq;
 using Telerik.Windows.Controls;
-using static DeploymentTool.Utilities.Constants;
+using static DeploymentTool.Constants;
 using static DeploymentTool.Localization.Strings;
 using GalaSoft.MvvmLight;
 

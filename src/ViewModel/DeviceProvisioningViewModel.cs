@@ -4,6 +4,8 @@ using DeploymentTool.Enums;
 using DeploymentTool.Localization;
 using DeploymentTool.Messages;
 using DeploymentTool.Utilities;
+using DeploymentTool.UI;
+using Utils = DeploymentTool.Utilities.Utils;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.CommandWpf;
 using GalaSoft.MvvmLight.Ioc;
@@ -408,7 +410,7 @@ namespace DeploymentTool.ViewModel
                 // Devices are processed one at a time. Each awaits its own result before the next
                 // starts.
                 var returnCode = await CurrentConnection.SendSetPasswordCommand(cred.Device, cred.Username, cred.Password, cred.NewPassword);
-                if (returnCode == LastConnectionError.Success)
+                if (returnCode == LastConnectionError.None)
                 {
                     // Only a successful change clears IsFirstLogin.
                     cred.Device.IsFirstLogin = false;

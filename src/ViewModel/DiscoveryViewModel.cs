@@ -13,6 +13,7 @@ using DeploymentTool.Enums;
 using DeploymentTool.Localization;
 using DeploymentTool.Messages;
 using DeploymentTool.Operations;
+using DeploymentTool.UI;
 using DeploymentTool.UI.Windows;
 using DeploymentTool.Utilities;
 using GalaSoft.MvvmLight;

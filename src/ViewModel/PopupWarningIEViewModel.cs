@@ -20,7 +20,7 @@ namespace DeploymentTool.ViewModel
 
         public bool IsWin11OrAboveDesktopAndServer => Utils.IsWin11OrAboveDesktopAndServer;
 
-        public Models.Device Device { get; set; }
+        public Device Device { get; set; }
         public BrowserPreference ChosenBrowser { get; set; }
 
         public bool IsDisableWarningChecked
@@ -38,7 +38,7 @@ namespace DeploymentTool.ViewModel
             }
         }
 
-        public PopupWarningIEViewModel(Models.Device device, BrowserPreference chosenBrowser)
+        public PopupWarningIEViewModel(Device device, BrowserPreference chosenBrowser)
         {
             Device = device;
             ChosenBrowser = chosenBrowser;

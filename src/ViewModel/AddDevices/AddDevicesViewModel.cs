@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Linq;
-using DeploymentTool.Interfaces;
 using DeploymentTool.Messages;
 using GalaSoft.MvvmLight;
 using GalaSoft.MvvmLight.Messaging;

@@ -1,0 +1,10 @@
+namespace DeploymentTool.Connection
+{
+    public enum ConnectionStatus
+    {
+        None,
+        Connecting,
+        Connected,
+        Failed,
+    }
+}
