@@ -168,8 +168,8 @@ namespace DeploymentTool
                     }
 
                     // Save to use in the following devices, if "Do not question" checked
-                    defaultUsername = (!device.IsFirstLogin ? username : "");
-                    defaultPassword = (!device.IsFirstLogin ? password : "");
+                    defaultUsername = username;
+                    defaultPassword = password;
                     defaultNewPassword = newPassword;
                 }
 

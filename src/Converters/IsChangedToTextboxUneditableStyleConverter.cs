@@ -15,9 +15,8 @@ namespace DeploymentTool.Converters
             string swropParameter = parameter as string;
 
             var changedProperty = selectedDevices?.Select(e => e.GetType().GetProperty("Is" + swropParameter + "Changed").GetValue(e, null)).Distinct();
-            // Only a null value gives the default here; an empty list reaches the next check,
-            // where a count of zero is not 1 and gives the pending style.
-            if (changedProperty == null)
+            // A null value or an empty selection gives the default style.
+            if (changedProperty == null || changedProperty.Count() == 0)
                 return Application.Current.TryFindResource("DefaultTextBoxUneditableStyle");
 
             if (changedProperty.Count() != 1 || (changedProperty != null && (bool)changedProperty.First() == true))

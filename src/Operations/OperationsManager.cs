@@ -547,9 +547,8 @@ namespace DeploymentTool.Operations
                         }
                         return;
                     }
-                    // Logged before assignment, so upgradeGuid prints as null here.
-                    Logger.Debug($"FIRST CHUNK OK ({httpParams["IP"]}); UpgradeGuid={upgradeGuid}");
                     upgradeGuid = response.UpgradeGuid;
+                    Logger.Debug($"FIRST CHUNK OK ({httpParams["IP"]}); UpgradeGuid={upgradeGuid}");
                 }
                 else
                 {
@@ -561,7 +560,7 @@ namespace DeploymentTool.Operations
 
                     if (!response.Success)
                     {
-                        Logger.Error($"ExecuteSendFirmwareUpgradeOperation", $"ERROR => CHUNK #{chunkNumber} OK ({device.ReachableAddress}); UpgradeGuid={upgradeGuid} - errmsg: {response.Error}");
+                        Logger.Error($"ERROR => CHUNK #{chunkNumber} FAILED ({device.ReachableAddress}); UpgradeGuid={upgradeGuid} - errmsg: {response.Error}");
                         // Set the correct error message if it's a connection error, else generic error.
                         if (response.Error == "SendTimeout_expired")
                         {

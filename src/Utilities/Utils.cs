@@ -516,7 +516,7 @@ namespace DeploymentTool.Utilities
             }
 
             fileName = dialog.FileName;
-            isZipFile = (Path.GetExtension(fileName) == ".zip");
+            isZipFile = string.Equals(Path.GetExtension(fileName), ".zip", StringComparison.OrdinalIgnoreCase);
             isValidFile = true;
             return true;
         }
@@ -937,13 +937,13 @@ namespace DeploymentTool.Utilities
                 }
 
                 if (compatibilityNode != null){
-                    XmlNode vendorName = doc.DocumentElement.SelectSingleNode("/upgrade/CCM/vendorName");
-                    XmlNode manufacturerId = doc.DocumentElement.SelectSingleNode("/upgrade/CCM/manufacturerId");
+                    XmlNode vendorName = compatibilityNode.SelectSingleNode("vendorName");
+                    XmlNode manufacturerId = compatibilityNode.SelectSingleNode("manufacturerId");
 
                     descriptor.Ccm = new UpgradeFileDescriptor.CcmNode(vendorName.InnerText, manufacturerId.InnerText);
 
-                    XmlNode listNode = doc.DocumentElement.SelectSingleNode("/upgrade/CCM/compatibilityList");
-                    XmlNodeList list = doc.DocumentElement.SelectNodes("/upgrade/CCM/compatibilityList/device");
+                    XmlNode listNode = compatibilityNode.SelectSingleNode("compatibilityList");
+                    XmlNodeList list = compatibilityNode.SelectNodes("compatibilityList/device");
 
                     for (int temp = 0; temp < list.Count; temp++)
                     {
@@ -986,8 +986,8 @@ namespace DeploymentTool.Utilities
                         {
                             descriptor.FamilyList.Models.Add(new UpgradeFileDescriptor.FamilyListNode.FamilyListNodeModel
                             {
-                                ModelId = itemNode.Element("modelName").Value,
-                                ModelName = itemNode.Element("modelId").Value
+                                ModelId = itemNode.Element("modelId").Value,
+                                ModelName = itemNode.Element("modelName").Value
                             });
                         }
 
@@ -1049,8 +1049,9 @@ namespace DeploymentTool.Utilities
         }
 
         /// <summary>
-        /// Lists the states that mean nothing is in progress, namely idle, done, and the three
-        /// conflict results. Every other state, including any new enum value, counts as running.
+        /// Lists the states that mean nothing is in progress, namely idle, done, the three
+        /// conflict results, and the end states error, aborted and changed from the field. Every
+        /// other state, including any new enum value, counts as running.
         /// </summary>
         public static bool IsOperationRunning(this DeviceStatus status)
         {
@@ -1061,6 +1062,10 @@ namespace DeploymentTool.Utilities
                 case DeviceStatus.IPDuplicated:
                 case DeviceStatus.IpNetworkNotMatch:
                 case DeviceStatus.MacAddressDuplicated:
+                case DeviceStatus.Error:
+                case DeviceStatus.Aborted:
+                case DeviceStatus.ConfigurationChangedFromField:
+                case DeviceStatus.FirmwareChangedFromField:
                     return false;
             }
 

@@ -538,9 +538,9 @@ namespace DeploymentTool.ViewModel
             if (devicesToUpgrade.Count <= 0) return;
 
             ObservableCollection<Device> devicesForUpgrade = new ObservableCollection<Device>();
-            // Holds the whole selection, including excluded devices, so all of them show the
-            // OpeningFirmware status while the file is analysed.
-            SelectedDevices.ToList().ForEach(d => { devicesForUpgrade.Add(d); });
+            // Holds the devices to upgrade, so they show the OpeningFirmware status while the file
+            // is analysed.
+            devicesToUpgrade.ForEach(d => { devicesForUpgrade.Add(d); });
 
             if(!Utils.TrySelectFirmwareFile(out string fileName, out bool zdbSuccess, out bool isZipFile))
             {
@@ -602,7 +602,7 @@ namespace DeploymentTool.ViewModel
                         {
                             if (devicesAlreadyUpgraded.Count() == 1)
                             {
-                                PopupHelper.ShowWarningDialog(Strings.Warning, Strings.FwUpgrade_DeviceAlreadyUpdated, Application.Current.MainWindow);
+                                PopupHelper.ShowWarningDialog(Strings.Warning, string.Format(Strings.FwUpgrade_DeviceAlreadyUpdated, version), Application.Current.MainWindow);
                                 return;
                             }
                             else
@@ -613,7 +613,7 @@ namespace DeploymentTool.ViewModel
                         }
 
                         var newDevicesToUpgrade = devicesToUpgrade.Except(devicesAlreadyUpgraded);
-                        PopupHelper.ShowConfirmDialog(Strings.Warning, string.Format(Strings.FwUpgrade_SomeDevicesAlreadyUpdated, newDevicesToUpgrade.GetDevicesDescription(",")),
+                        PopupHelper.ShowConfirmDialog(Strings.Warning, string.Format(Strings.FwUpgrade_SomeDevicesAlreadyUpdated, version),
                             out bool? result, new IconStatus { State = "Warning" });
                         if (result == null || !result.Value) return;
                         devicesToUpgrade = newDevicesToUpgrade.ToList();
@@ -626,7 +626,7 @@ namespace DeploymentTool.ViewModel
                 {
                     // Ccm, Idcp and FamilyList each add devices independently, so one device can
                     // appear several times.
-                    filteredDevicesToUpgrade.AddRange(devicesToUpgrade.Where(d => !descriptor.Ccm.IsCompatible(d)));
+                    filteredDevicesToUpgrade.AddRange(devicesToUpgrade.Where(d => descriptor.Ccm.IsCompatible(d)));
                 }
                 if (descriptor.Idcp != null)
                 {
@@ -638,7 +638,7 @@ namespace DeploymentTool.ViewModel
                 }
                 if (descriptor.FamilyList != null)
                 {
-                    filteredDevicesToUpgrade.AddRange(devicesToUpgrade.Where(d => !descriptor.FamilyList.IsCompatible(d)));
+                    filteredDevicesToUpgrade.AddRange(devicesToUpgrade.Where(d => descriptor.FamilyList.IsCompatible(d)));
                 }
 
                 // Removes duplicates before the counts are compared with devicesToUpgrade.
