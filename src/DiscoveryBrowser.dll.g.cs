@@ -88,29 +88,7 @@ namespace DeploymentTool {
                 Logger.Info("onvif - logging to remote connection");
                 this.Connection = new Connection.RemoteConnection();
                 this.Connection.IpAddress = CommandLineArgumentsHelper.Ip;
-                string username = "admin";
-                string password = "admin";
-                string sessionCookie = null;
-
-                if (CommandLineArgumentsHelper.SessionId != null || CommandLineArgumentsHelper.SessionId2 != null)
-                {
-                    username = null;
-                    password = null;
-                    var src = Encoding.UTF8.GetBytes(CommandLineArgumentsHelper.SessionId2 ?? CommandLineArgumentsHelper.SessionId);
-                    var dst = new byte[256];
-                    var dstSize = dst.Length;
-
-                    if (CommandLineArgumentsHelper.SessionId2 != null && !DllWrapper.Decrypt2(src, src.Length, dst, ref dstSize) || CommandLineArgumentsHelper.SessionId != null && !DllWrapper.Decrypt1(src, src.Length, dst, ref dstSize))
-                    {
-                        Logger.Error("onvif - Error reading SessionId");
-                    }
-                    else
-                    {
-                        sessionCookie = Encoding.UTF8.GetString(dst, 0, dstSize);
-                    }
-                }
-
-                this.Connection.Connect(username, password, sessionCookie);
+                App.ConnectRecorder(this.Connection);
             }
             else
             {
@@ -234,6 +212,37 @@ namespace DeploymentTool {
     using System.Windows.Threading;
 
     public partial class App : System.Windows.Application {
+
+        /// <summary>
+        /// Logs in to the recorder: with the command line's session id as cookie (sessionid2 decrypted by Decrypt2,
+        /// else sessionid by Decrypt1), or else as admin/admin. Shared by the main window and the odcid= start.
+        /// </summary>
+        internal static void ConnectRecorder(Connection.RemoteConnection connection)
+        {
+            string username = "admin";
+            string password = "admin";
+            string sessionCookie = null;
+
+            if (CommandLineArgumentsHelper.SessionId != null || CommandLineArgumentsHelper.SessionId2 != null)
+            {
+                username = null;
+                password = null;
+                var src = Encoding.UTF8.GetBytes(CommandLineArgumentsHelper.SessionId2 ?? CommandLineArgumentsHelper.SessionId);
+                var dst = new byte[256];
+                var dstSize = dst.Length;
+
+                if (CommandLineArgumentsHelper.SessionId2 != null ? !DllWrapper.Decrypt2(src, src.Length, dst, ref dstSize) : !DllWrapper.Decrypt1(src, src.Length, dst, ref dstSize))
+                {
+                    Logger.Error("Error reading SessionId");
+                }
+                else
+                {
+                    sessionCookie = Encoding.UTF8.GetString(dst, 0, dstSize);
+                }
+            }
+
+            connection.Connect(username, password, sessionCookie);
+        }
 
         private void Application_Startup(object sender, StartupEventArgs e)
         {

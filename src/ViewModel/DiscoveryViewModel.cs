@@ -115,6 +115,7 @@ namespace DeploymentTool.ViewModel
                 if (_currentConnection != null)
                 {
                     _currentConnection.PropertyChanged += currentConnection_PropertyChanged;
+                    Devices = _currentConnection.Devices;
                 }
                 RaisePropertyChanged("CurrentConnection");
                 RaisePropertyChanged("DvrMode");
@@ -157,6 +158,8 @@ namespace DeploymentTool.ViewModel
         {
             if (e.PropertyName.CompareTo("CurrentNetworkInterface") == 0)
             {
+                // The connection switches its Devices to the new interface's list before raising this.
+                Devices = CurrentConnection.Devices;
                 RaisePropertyChanged("SelectedNetworkInterface");
             }
             RaisePropertyChanged("DvrDescription");
