@@ -1,0 +1,60 @@
+using System.IO;
+using DeploymentTool;
+using DeploymentTool.Utilities;
+using Newtonsoft.Json.Linq;
+
+namespace DiscoveryBrowser.Tests
+{
+    /// <summary>Builds the devices and discovery replies the tests feed to the code under test.</summary>
+    internal static class Make
+    {
+        private static readonly object Gate = new object();
+
+        /// <summary>Status and operation setters log, and the logger needs a file first.</summary>
+        public static void Log()
+        {
+            lock (Gate)
+            {
+                if (Logger.LogFileDir == null)
+                {
+                    Logger.Init("tests", Path.Combine(Path.GetTempPath(), "DiscoveryBrowser.Tests"), LogLevels.Error);
+                }
+            }
+        }
+
+        public static Device Device(string ip = "192.0.2.10", string mask = "255.255.255.0", string name = "cam1",
+            string mac = "00:11:22:33:44:55", string serial = "SN1", string protocol = "LAN-Discovery",
+            string vendor = "Vendor", string model = "M1", int modelId = 5, int subModelId = 2,
+            DeviceClass deviceClass = DeviceClass.Camera, int videoSources = 1, int dhcp = 0, int sigPort = 80,
+            string setupPage = "/index.html", bool https = false, bool proxyHas2Port = false, string lla = "",
+            bool firstLogin = false, string version = "1.0.0")
+        {
+            Log();
+            return new Device(vendor, vendor, model, "admin", "default-pw", modelId, subModelId, serial, mac, version,
+                (int)deviceClass, name, protocol, 2, sigPort, 1, dhcp, ip, mask, "192.0.2.1", "", "", videoSources,
+                true, setupPage, https, proxyHas2Port, true, true, true, true, 15, false, firstLogin, null, null, lla);
+        }
+
+        /// <summary>One element of the "devices" array of a discovery reply, with every required key.</summary>
+        public static JObject DeviceJson(string serial = "SN1", string mac = "001122AABBCC", string ip = "192.0.2.10")
+        {
+            return new JObject
+            {
+                ["VendorName"] = "Vendor", ["DisplayVendorName"] = "Vendor Inc", ["ModelName"] = "M1",
+                ["DefaultUsername"] = "admin", ["DefaultPassword"] = "default-pw", ["ModelID"] = 5, ["SubModelID"] = 2,
+                ["SerialNumber"] = serial, ["MACaddress"] = mac, ["Version"] = "1.0.0", ["DeviceClass"] = 2,
+                ["DeviceName"] = "cam1", ["DiscoveryProtocol"] = "LAN-Discovery", ["canSetNetwork"] = 2, ["SigPort"] = 80,
+                ["StationID"] = 1, ["DHCP"] = 1, ["IP"] = ip, ["Netmask"] = "255.255.255.0", ["Gateway"] = "192.0.2.1",
+                ["DNS1"] = "", ["DNS2"] = "", ["videoSources"] = 1, ["canSendBlink"] = true, ["SetupPage"] = "/",
+                ["SetupIsHttps"] = false, ["ProxyHas2Port"] = false, ["CanSendFw"] = true, ["HasSetup"] = true,
+                ["canSetDNS2"] = true,
+            };
+        }
+
+        public static string Reply(params JObject[] devices)
+        {
+            Log();
+            return new JObject { ["devices"] = new JArray(devices) }.ToString();
+        }
+    }
+}
