@@ -823,11 +823,11 @@ namespace DeploymentTool.Utilities
                 while (Utils.IsIpAlreadyInUse(devices, next))
                 {
                     ++j;
-                    if(i+j > 254)
-                    {
-                        return false;
-                    }
                     next = network + "." + (i + j).ToString();
+                }
+                if(i+j > 254)
+                {
+                    return false;
                 }
             }
 

@@ -87,7 +87,7 @@ namespace DiscoveryBrowser.Tests
 
         [Theory]
         [InlineData("192.0.2.250", 5, "", true)]
-        [InlineData("192.0.2.253", 2, "192.0.2.254", false)]  // the skip pushes the range past .254
+        [InlineData("192.0.2.250", 5, "192.0.2.251", false)]  // the skip pushes the range past .254
         [InlineData("192.0.2.10", 3, "192.0.2.11", true)]
         [InlineData("192.0.2.252", 4, "", false)]             // too many from the start
         public void WillIpStayInRange(string start, int count, string used, bool expected)
