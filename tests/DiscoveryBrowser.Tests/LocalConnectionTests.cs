@@ -6,7 +6,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using DeploymentTool;
 using DeploymentTool.Connection;
-using DeploymentTool.Utilities;
 using Xunit;
 
 namespace DiscoveryBrowser.Tests
@@ -19,15 +18,14 @@ namespace DiscoveryBrowser.Tests
     {
         static LocalConnectionTests()
         {
-            // As App does at start-up (with the output folder for the temporary one): Connect sends the log folder to the library.
-            Logger.Init("DiscoveryBrowser.Tests", AppDomain.CurrentDomain.BaseDirectory, LogLevels.Error);
+            // Connect sends the log folder to the library, so the logger is set up first, as App does.
+            Make.Log();
             Environment.SetEnvironmentVariable("NETCAMMNG_SCAN_FILE",
                 Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "devices.json"));
         }
 
-        // LocalConnection is internal to the program: it is created by reflection and used through IConnection, as the view models use it.
-        readonly IConnection connection = (IConnection)Activator.CreateInstance(
-            typeof(IConnection).Assembly.GetType("DeploymentTool.Connection.LocalConnection"));
+        // Used through IConnection, as the view models use it.
+        readonly IConnection connection = new LocalConnection();
 
         public LocalConnectionTests()
         {
@@ -43,7 +41,7 @@ namespace DiscoveryBrowser.Tests
         // The CurrentNetworkInterface setter starts that interface's discovery, which reports through
         // Application.Current (PresentationFramework, absent under Mono). Blink and SetAddress only read
         // the interface's IP, so the field is set as it stands once the user has chosen an interface.
-        void SelectInterface(NetworkInterfaceDescriptor nic) => connection.GetType()
+        void SelectInterface(NetworkInterfaceDescriptor nic) => typeof(LocalConnection)
             .GetField("_CurrentNetworkInterface", BindingFlags.NonPublic | BindingFlags.Instance).SetValue(connection, nic);
 
         static readonly NetworkInterfaceDescriptor TestInterface =
