@@ -22,8 +22,6 @@ namespace DeploymentTool.UI.Windows
     /// </summary>
     public partial class MainWindow : WindowBorderless
     {
-        private bool _syncingSelection;
-
         private DiscoveryViewModel Vm => ViewModelLocator.DiscoveryViewModelStatic;
 
         public MainWindow()
@@ -31,7 +29,6 @@ namespace DeploymentTool.UI.Windows
             InitializeComponent();
 
             Vm.Grid = DeviceGrid;
-            Vm.SelectedDevices.CollectionChanged += (s, e) => SelectGridRows();
             Vm.PropertyChanged += Vm_PropertyChanged;
             Messenger.Default.Register<StringMessage>(this, ManageStringMessage);
             Loaded += (s, e) => Connect();
@@ -52,7 +49,6 @@ namespace DeploymentTool.UI.Windows
                 connection = new LocalConnection();
             }
             connection.PropertyChanged += Connection_PropertyChanged;
-            connection.Information.Interfaces.CollectionChanged += (s, e) => SelectNetworkInterface(connection);
             Messenger.Default.Send(new CurrentConnectionChangedMessage(connection));
 
             if (connection is RemoteConnection remoteConnection)
@@ -157,6 +153,8 @@ namespace DeploymentTool.UI.Windows
                     Vm.Devices.GetDevicesWithPendingChanges().ForEach(d => d.RestoreOriginalValues());
                     Messenger.Default.Send(new UpdateDuplicatedIpMessage());
                     Messenger.Default.Send(new SelectedDevicesChangedMessage());
+                    ((ViewModelLocator)FindResource("Locator")).DeviceProvisioningViewModel.EndIpAddress = string.Empty;
+                    Messenger.Default.Send(new RefreshChannelsAddedTreeMessage(Vm.SelectedDevices));
                     break;
             }
         }
@@ -200,51 +198,18 @@ namespace DeploymentTool.UI.Windows
 
         private void DeviceGrid_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            if (_syncingSelection || e.OriginalSource != DeviceGrid)
+            if (e.OriginalSource != DeviceGrid)
             {
                 return;
             }
 
-            _syncingSelection = true;
-            try
+            foreach (Device device in e.RemovedItems.OfType<Device>())
             {
-                foreach (Device device in e.RemovedItems.OfType<Device>())
-                {
-                    Vm.SelectedDevices.Remove(device);
-                }
-                foreach (Device device in e.AddedItems.OfType<Device>().Where(d => !Vm.SelectedDevices.Contains(d)))
-                {
-                    Vm.SelectedDevices.Add(device);
-                }
+                Vm.SelectedDevices.Remove(device);
             }
-            finally
+            foreach (Device device in e.AddedItems.OfType<Device>().Where(d => !Vm.SelectedDevices.Contains(d)))
             {
-                _syncingSelection = false;
-            }
-        }
-
-        /// <summary>
-        /// Gives the grid the selection that SelectedDevices holds when something other than the grid changed it.
-        /// </summary>
-        private void SelectGridRows()
-        {
-            if (_syncingSelection)
-            {
-                return;
-            }
-
-            _syncingSelection = true;
-            try
-            {
-                DeviceGrid.SelectedItems.Clear();
-                foreach (Device device in Vm.SelectedDevices.Where(DeviceGrid.Items.Contains))
-                {
-                    DeviceGrid.SelectedItems.Add(device);
-                }
-            }
-            finally
-            {
-                _syncingSelection = false;
+                Vm.SelectedDevices.Add(device);
             }
         }
 

@@ -968,6 +968,7 @@ namespace DeploymentTool.Connection
 
                                         JArray addedDevicesResults = null;
                                         bool isGlobalError = false;
+                                        IList<AddDeviceErrorItem> errors = null;
 
                                         //Object of different type if error at global level:
                                         if (respObject.Count() == 1 && respObject.SelectToken("failReason") != null)
@@ -985,7 +986,8 @@ namespace DeploymentTool.Connection
 
                                         if (isGlobalError)
                                         {
-                                            resultError = GetGlobalError(respObject).Error;
+                                            errors = new[] { GetGlobalError(respObject) };
+                                            resultError = errors[0].Error;
                                         }
                                         else if (addedDevicesResults != null)
                                         {
@@ -993,9 +995,18 @@ namespace DeploymentTool.Connection
                                             if (list != null && list.Count > 0)
                                             {
                                                 // Only the first device error is returned to the
-                                                // caller, even when several devices failed.
+                                                // caller; the dialog below shows them all.
+                                                errors = list;
                                                 resultError = list[0].Error;
                                             }
+                                        }
+
+                                        if (errors != null)
+                                        {
+                                            Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
+                                            {
+                                                PopupHelper.ShowAddDevicesErrorDialog(Application.Current.MainWindow, errors);
+                                            }));
                                         }
                                     }
                                 }

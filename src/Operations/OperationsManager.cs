@@ -606,7 +606,8 @@ namespace DeploymentTool.Operations
 
         public bool HasPendingUpgrade()
         {
-            return false;
+            return _operations.Any(saveOperation => saveOperation.Operations.Any(op => op.Type == OperationType.FirmwareUpgrade
+                && !op.IsCompleted() && !op.isFinishedWithErrors() && !op.IsStopped()));
         }
 
         public void AddOperation(SaveOperation operation)

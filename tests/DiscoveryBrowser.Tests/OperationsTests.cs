@@ -70,6 +70,19 @@ namespace DiscoveryBrowser.Tests
             Assert.True(save.Token.IsCancellationRequested);
         }
 
+        [Fact]
+        public void AQueuedUpgradeIsPendingUntilItIsAborted()
+        {
+            Device device = EditedEncoder();
+            OperationsManager manager = OperationsManager.GetInstance();
+
+            manager.AddOperation(new SaveOperation(device, null));
+            Assert.True(manager.HasPendingUpgrade());
+
+            manager.AbortOperations(new[] { device });
+            Assert.False(manager.HasPendingUpgrade());
+        }
+
         [Theory]
         [InlineData(-1, true, OperationBaseStatus.Timeout)]
         [InlineData(3600, true, OperationBaseStatus.Started)]
