@@ -314,7 +314,7 @@ namespace DeploymentTool {
                     if (file != null)
                     {
                         File.Delete(file);
-                        Process.Start(Application.ResourceAssembly.Location, string.Join(" ", System.Environment.GetCommandLineArgs()));
+                        Process.Start(Application.ResourceAssembly.Location, string.Join(" ", System.Environment.GetCommandLineArgs().Skip(1).Select(a => "\"" + a + "\"")));
                         Application.Current.Shutdown();
                     }
                 }

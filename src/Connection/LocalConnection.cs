@@ -167,10 +167,11 @@ namespace DeploymentTool.Connection
         private void DiscoveryRunningChanged(object sender, EventArgs e)
         {
             // The event can come from a worker thread, so the message is posted to the UI
-            // dispatcher and the current adapter is read when the posted action runs.
+            // dispatcher and the current adapter is read when the posted action runs; with no
+            // adapter left, nothing is searching.
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
-                Messenger.Default.Send(new SearchingChangedMessage(NicData[CurrentNetworkInterface].DiscoveryRunning));
+                Messenger.Default.Send(new SearchingChangedMessage(CurrentNetworkInterface != null && NicData[CurrentNetworkInterface].DiscoveryRunning));
             }));
         }
 
@@ -258,10 +259,9 @@ namespace DeploymentTool.Connection
                                                                select z.ToString("X2")).ToArray());
                                 string ip_address = ip.Address.ToString();
                                 string mask = ip.IPv4Mask.ToString();
-                                // This is computed before the add, so on a later refresh an
-                                // existing adapter is marked preferred only while the list is
-                                // empty.
-                                bool isPreferred = !Information.Interfaces.Any();
+                                // An existing adapter keeps its preferred marker on a later
+                                // refresh.
+                                bool isPreferred = !Information.Interfaces.Any() || Information.Interfaces.Any(e => e.MACAddress == mac && e.IsPreferred);
 
                                 // When an adapter comes back with a new IP, its descriptor and
                                 // NicUtility are kept and only updated; no duplicates are created.

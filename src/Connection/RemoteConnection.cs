@@ -157,7 +157,7 @@ namespace DeploymentTool.Connection
         {
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
-                Messenger.Default.Send(new SearchingChangedMessage(NicData[CurrentNetworkInterface].DiscoveryRunning));
+                Messenger.Default.Send(new SearchingChangedMessage(CurrentNetworkInterface != null && NicData[CurrentNetworkInterface].DiscoveryRunning));
             }));
         }
 
@@ -209,6 +209,11 @@ namespace DeploymentTool.Connection
         {
             string token = additionalParams as string;
             Cookies = new CookieContainer();
+            // A Disconnect before has cancelled the last source.
+            if (GlobalCancellationTokenSource.IsCancellationRequested)
+            {
+                GlobalCancellationTokenSource = new CancellationTokenSource();
+            }
             Status = ConnectionStatus.Connecting;
 
             Task.Run(() =>
@@ -458,6 +463,10 @@ namespace DeploymentTool.Connection
                                                 {
                                                     errorNotImplementedCcmDiscoveryGetVersion = true;
                                                 }
+                                                else
+                                                {
+                                                    result = false;
+                                                }
                                             }
                                         }
                                     }
@@ -672,16 +681,12 @@ namespace DeploymentTool.Connection
                         catch (Exception ex)
                         {
                             Logger.LogException(ex);
-                            // Lost connectivity switches to the offline state but does not clear
-                            // resultStatus. Only other errors make the batch report false.
+                            // Lost connectivity also switches to the offline state.
                             if (IsConnectionFailure(ex))
                             {
                                 SetOfflineState();
                             }
-                            else
-                            {
-                                resultStatus = false;
-                            }
+                            resultStatus = false;
                         }
                     }
                 }
@@ -738,6 +743,7 @@ namespace DeploymentTool.Connection
                     if (IsConnectionFailure(ex))
                     {
                         SetOfflineState();
+                        result = LastConnectionError.UnreachableDevice;
                     }
                     else
                     {
@@ -1394,10 +1400,7 @@ namespace DeploymentTool.Connection
                     {
                         SetOfflineState();
                     }
-                    else
-                    {
-                        resultStatus = false;
-                    }
+                    resultStatus = false;
                 }
                 return resultStatus;
             }, GlobalCancellationToken);
@@ -1411,7 +1414,7 @@ namespace DeploymentTool.Connection
                 // The upgrade calls get a copy of the session cookies so they can send long
                 // uploads without holding the Cookies lock. Only cookies valid for the recorder
                 // origin are copied.
-                copy.SetCookies(new Uri("https://" + IpAddress), Cookies.GetCookieHeader(new Uri("https://" + IpAddress)));
+                copy.Add(Cookies.GetCookies(new Uri("https://" + IpAddress)));
             }
 
             return copy;

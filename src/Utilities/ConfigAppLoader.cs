@@ -75,9 +75,10 @@ namespace DeploymentTool.Utilities
                     url = BaseUrl.Replace("http://", "https://");
                 }
 
-                if (!url.EndsWith("/"))
+                int pathEnd = url.Contains("?") ? url.IndexOf("?", StringComparison.Ordinal) : url.Length;
+                if (!url.Substring(0, pathEnd).EndsWith("/"))
                 {
-                    url += "/";
+                    url = url.Insert(pathEnd, "/");
                 }
 
                 // The file name has to go before the query string, or it would become part of the
@@ -122,10 +123,8 @@ namespace DeploymentTool.Utilities
         {
             lock (LoadingTaskLock)
             {
-                // Only a task in the Running state is reused. A task that is queued but not yet
-                // started counts as not running, so a second call in that window starts another
-                // load.
-                if (LoadingTask?.Status == TaskStatus.Running)
+                // A task that is queued or running is reused.
+                if (LoadingTask?.IsCompleted == false)
                 {
                     return LoadingTask;
                 }
@@ -137,11 +136,11 @@ namespace DeploymentTool.Utilities
                     try
                     {
                         // The whole parse runs under the Modules lock, so CurrentModule and
-                        // DownloadFiles never see a list that is only partly filled. Modules are
-                        // added on top of the existing list and are never cleared, so each reload
-                        // appends again.
+                        // DownloadFiles never see a list that is only partly filled. Each load
+                        // replaces the modules of the last one.
                         lock (Modules) // Lock Manifest modules to add Files in a thread safe way.
                         {
+                            Modules.Clear();
                             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(ManifestUri);
                             if (Credential != null)
                             {
@@ -231,7 +230,7 @@ namespace DeploymentTool.Utilities
         {
             lock (DownloadingTaskLock)
             {
-                if (DownloadingTask?.Status == TaskStatus.Running)
+                if (DownloadingTask?.IsCompleted == false)
                 {
                     return DownloadingTask;
                 }
@@ -376,8 +375,14 @@ namespace DeploymentTool.Utilities
                     foreach (var file in files)
                     {
                         // This also deletes this process's own lock file, and it is recreated
-                        // below when getLock is true.
-                        File.Delete(file);
+                        // below when getLock is true. A file in use stays.
+                        try
+                        {
+                            File.Delete(file);
+                        }
+                        catch (IOException)
+                        {
+                        }
                     }
 
                     if (!getLock)
@@ -416,15 +421,15 @@ namespace DeploymentTool.Utilities
 
         /// <summary>
         /// Both conditions are required: a valid embedded Authenticode signature, and a certificate
-        /// subject containing the company name. An unsigned file makes X509Certificate2 throw, and
-        /// DownloadFiles catches that as a failure.
+        /// whose subject's common name is the company name. An unsigned file makes X509Certificate2
+        /// throw, and DownloadFiles catches that as a failure.
         /// </summary>
         private bool CheckFile(string filename)
         {
             bool isValidSignature = WinTrust.VerifyEmbeddedSignature(filename);
 
             var x509 = new X509Certificate2(filename);
-            bool isSignerValid = x509.Subject.Contains("ZensaLix Corporation");
+            bool isSignerValid = x509.GetNameInfo(X509NameType.SimpleName, false) == "ZensaLix Corporation";
 
             return isValidSignature && isSignerValid;
         }
@@ -438,6 +443,11 @@ namespace DeploymentTool.Utilities
         {
             using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall"))
             {
+                if (key == null)
+                {
+                    return;
+                }
+
                 foreach (var subKeyName in key.GetSubKeyNames().Where(e => e.StartsWith(mod.InstallerPrefix)))
                 {
                     using (RegistryKey subKey = key.OpenSubKey(subKeyName))
@@ -450,11 +460,12 @@ namespace DeploymentTool.Utilities
 
                         string path = installLocation.ToString();
                         // Takes the first .exe found in the install folder, in whatever order the
-                        // file system enumerates them.
-                        string file = Directory.EnumerateFiles(path)
+                        // file system enumerates them; an entry whose folder is gone or holds no
+                        // .exe is skipped.
+                        string file = !Directory.Exists(path) ? null : Directory.EnumerateFiles(path)
                                                .FirstOrDefault(e => e.ToLower().EndsWith(".exe"));
 
-                        string exePath = Path.Combine(path, file);
+                        string exePath = file == null ? null : Path.Combine(path, file);
 
                         if (!File.Exists(exePath))
                         {
@@ -471,7 +482,9 @@ namespace DeploymentTool.Utilities
                         // from below.
                         string minimalVersion = minimalVersionObj != null ? minimalVersionObj.ToString() : version;
 
-                        mod.IsAlreadyInstalled = new Version(minimalVersion) <= new Version(mod.FullVersion) && new Version(mod.FullVersion) <= new Version(version);
+                        // An installed version that is missing or not numeric counts as not installed.
+                        mod.IsAlreadyInstalled = Version.TryParse(minimalVersion, out Version minimal) && Version.TryParse(version, out Version installed)
+                            && minimal <= new Version(mod.FullVersion) && new Version(mod.FullVersion) <= installed;
 
                         // Already verified on install (checksum checked and executed)
                         if (mod.IsAlreadyInstalled)
@@ -490,7 +503,7 @@ namespace DeploymentTool.Utilities
         /// </summary>
         public bool Run(string args = "")
         {
-            if (!IsLoaded || RequiresDownloaded || (CurrentModule.ExeFile == null))
+            if (!IsLoaded || RequiresDownloaded || (CurrentModule?.ExeFile == null))
             {
                 return false;
             }
@@ -520,8 +533,10 @@ namespace DeploymentTool.Utilities
 
             Task.Run(async () =>
             {
-                Process proc = Process.Start(CurrentModule.ExeFile, args);
-                proc.WaitForExit();
+                using (Process proc = Process.Start(CurrentModule.ExeFile, args))
+                {
+                    proc.WaitForExit();
+                }
 
                 // Ensure it doesn't delete files while download confirmation screen is showing times out
                 await Task.Delay(TimeSpan.FromSeconds(1));

@@ -1,7 +1,10 @@
 using System;
+using System.IO;
+using System.Threading.Tasks;
 using DeploymentTool;
 using DeploymentTool.Connection;
 using DeploymentTool.Utilities;
+using Microsoft.Win32;
 using Xunit;
 
 namespace DiscoveryBrowser.Tests
@@ -34,6 +37,7 @@ namespace DiscoveryBrowser.Tests
         [Theory]
         [InlineData("http://cam.example/setup", "https://cam.example/setup/Manifest.xml")]
         [InlineData("http://cam.example/setup/", "https://cam.example/setup/Manifest.xml")]
+        [InlineData("http://cam.example/setup?lang=en", "https://cam.example/setup/Manifest.xml?lang=en")]
         public void ManifestIsFetchedOverHttpsBesideThePage(string page, string expected)
         {
             Assert.Equal(expected, new ConfigAppLoader { BaseUrl = page }.ManifestUri.ToString());
@@ -49,6 +53,67 @@ namespace DiscoveryBrowser.Tests
             Assert.Equal(8443, manifest.Port);
             Assert.Equal("/app/Manifest.xml", manifest.AbsolutePath);
             Assert.DoesNotContain("SecurePort", manifest.Query);
+        }
+
+        private static string Manifest(string name)
+        {
+            return "<ConfigTools><module name=\"" + name + "\" version=\"1.2\" build=\"3\" default=\"true\"><files>"
+                + "<file name=\"" + name + ".exe\" version=\"1\" url=\"" + name + ".exe\"/></files></module></ConfigTools>";
+        }
+
+        [Fact]
+        public async Task EachLoadReadsTheManifestAnew()
+        {
+            using (HttpsServer server = new HttpsServer { Body = Manifest("First") })
+            {
+                // Under Mono this user has no uninstall key: nothing is installed, so the files are to be downloaded.
+                ConfigAppLoader loader = new ConfigAppLoader { BaseUrl = server.Url };
+                Assert.True(await loader.Load());
+                Assert.True(loader.RequiresDownloaded);
+
+                server.Body = Manifest("Second");
+                Assert.True(await loader.Load());
+                Assert.Equal("Second", Assert.Single(loader.Modules).InstallerName);
+            }
+        }
+
+        [Fact]
+        public async Task UninstallEntriesWithoutAnExecutableAreSkipped()
+        {
+            const string uninstall = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+            bool existed = Registry.CurrentUser.OpenSubKey(uninstall) != null;
+            string folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Path.GetRandomFileName())).FullName;
+            using (RegistryKey key = Registry.CurrentUser.CreateSubKey(uninstall))
+            {
+                // Mono keeps registry names in lower case.
+                key.CreateSubKey("testapp-deleted").SetValue("InstallLocation", Path.Combine(folder, "deleted"));
+                key.CreateSubKey("testapp-empty").SetValue("InstallLocation", folder);
+            }
+
+            try
+            {
+                using (HttpsServer server = new HttpsServer { Body = Manifest("testapp") })
+                {
+                    ConfigAppLoader loader = new ConfigAppLoader { BaseUrl = server.Url };
+                    Assert.True(await loader.Load());
+                    Assert.True(loader.RequiresDownloaded);
+                }
+            }
+            finally
+            {
+                using (RegistryKey key = Registry.CurrentUser.OpenSubKey(uninstall, true))
+                {
+                    key.DeleteSubKey("testapp-deleted");
+                    key.DeleteSubKey("testapp-empty");
+                }
+
+                if (!existed)
+                {
+                    Registry.CurrentUser.DeleteSubKey(uninstall);
+                }
+
+                Directory.Delete(folder);
+            }
         }
     }
 }

@@ -1,4 +1,11 @@
+using System;
 using System.IO;
+using System.Net;
+using System.Net.Security;
+using System.Net.Sockets;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Threading.Tasks;
 using DeploymentTool;
 using DeploymentTool.Utilities;
 using Newtonsoft.Json.Linq;
@@ -55,6 +62,55 @@ namespace DiscoveryBrowser.Tests
         {
             Log();
             return new JObject { ["devices"] = new JArray(devices) }.ToString();
+        }
+    }
+
+    /// <summary>
+    /// An HTTPS server on 127.0.0.1 with the self-signed Data/localhost.pfx, answering every request with Body,
+    /// for the setup page's manifest, which is always fetched over HTTPS.
+    /// </summary>
+    internal sealed class HttpsServer : IDisposable
+    {
+        private readonly TcpListener listener = new TcpListener(IPAddress.Loopback, 0);
+        private readonly X509Certificate2 certificate =
+            new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Data", "localhost.pfx"), "");
+
+        public string Body { get; set; }
+
+        public string Url => "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/app";
+
+        public HttpsServer()
+        {
+            // The test's own certificate is trusted, as App trusts a device's self-signed one.
+            ServicePointManager.ServerCertificateValidationCallback = (sender, cert, chain, errors) => true;
+            listener.Start();
+            Task.Run(Serve);
+        }
+
+        private async Task Serve()
+        {
+            while (true)
+            {
+                using (TcpClient client = await listener.AcceptTcpClientAsync())
+                using (SslStream ssl = new SslStream(client.GetStream()))
+                {
+                    await ssl.AuthenticateAsServerAsync(certificate);
+                    StreamReader reader = new StreamReader(ssl);
+                    while (!string.IsNullOrEmpty(await reader.ReadLineAsync()))
+                    {
+                    }
+
+                    byte[] body = Encoding.UTF8.GetBytes(Body);
+                    byte[] head = Encoding.ASCII.GetBytes("HTTP/1.1 200 OK\r\nContent-Length: " + body.Length + "\r\nConnection: close\r\n\r\n");
+                    await ssl.WriteAsync(head, 0, head.Length);
+                    await ssl.WriteAsync(body, 0, body.Length);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            listener.Stop();
         }
     }
 }
