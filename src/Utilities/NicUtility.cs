@@ -154,7 +154,8 @@ namespace DeploymentTool.Utilities
                     {
                         var retrieveNetworkCameras = Connection.DiscoveryStep(ipToDiscover: NIC.IP, token: GlobalCancellationToken);
 
-                        retrieveNetworkCameras.Wait();
+                        // Waits without throwing, so a failed or cancelled step is counted below.
+                        Task.WhenAny(retrieveNetworkCameras).Wait();
 
                         if (retrieveNetworkCameras.Status != TaskStatus.RanToCompletion)
                         {
