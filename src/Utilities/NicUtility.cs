@@ -337,12 +337,13 @@ namespace DeploymentTool.Utilities
                 }
 
                 // Reached whether the loop finishes or throws, so a failed run does not block
-                // later discoveries.
+                // later discoveries. The token is not passed to Task.Run, so a Stop before the
+                // task starts cannot skip this.
                 lock (DiscoveryRunningLock)
                 {
                     DiscoveryRunning = false;
                 }
-            }, GlobalCancellationToken);
+            });
         }
 
         internal void RemoveDiscoveryRunningChangedHandler()
