@@ -140,6 +140,7 @@ namespace DeploymentTool.Utilities
             }
 
             // Each run gets a new token source, so Stop only cancels the run that is current.
+            GlobalCancellationTokenSource?.Dispose();
             GlobalCancellationTokenSource = new CancellationTokenSource();
             await Task.Run(() =>
             {
