@@ -1,4 +1,5 @@
 using DeploymentTool.Connection;
+using System;
 using System.Collections.Generic;
 using System.Linq;
 
@@ -175,9 +176,9 @@ namespace DeploymentTool.Utilities
 
         public static string DictToParametersString(Dictionary<string, string> dict)
         {
-            // Values are not URL-encoded, so a value containing & or = changes how the string
-            // splits; null values turn into empty text.
-            return dict == null || dict.Count == 0 ? string.Empty : string.Join("&", dict.Select(s => $"{s.Key}={s.Value}"));
+            // Values are URL-encoded, so & or = inside a value stays part of it; null values turn
+            // into empty text.
+            return dict == null || dict.Count == 0 ? string.Empty : string.Join("&", dict.Select(s => $"{s.Key}={Uri.EscapeDataString(s.Value ?? string.Empty)}"));
         }
     }
 }

@@ -119,7 +119,7 @@ namespace DiscoveryBrowser.Tests
         [Fact]
         public void BlinkParameters()
         {
-            Assert.Equal("DiscoveryProtocol=LAN-Discovery&DVR_IP=192.0.2.1&MAC=00:11:22:33:44:55&IPAddress=192.0.2.10",
+            Assert.Equal("DiscoveryProtocol=LAN-Discovery&DVR_IP=192.0.2.1&MAC=00%3A11%3A22%3A33%3A44%3A55&IPAddress=192.0.2.10",
                 OperationsParametersHelper.CreateBlinkOperationStringParams("LAN-Discovery", "192.0.2.1", "00:11:22:33:44:55", "192.0.2.10"));
         }
 
@@ -174,6 +174,7 @@ namespace DiscoveryBrowser.Tests
             Assert.Equal("", OperationsParametersHelper.DictToParametersString(null));
             Assert.Equal("", OperationsParametersHelper.DictToParametersString(new Dictionary<string, string>()));
             Assert.Equal("a=1&b=", OperationsParametersHelper.DictToParametersString(new Dictionary<string, string> { { "a", "1" }, { "b", null } }));
+            Assert.Equal("password=a%26b%3Dc", OperationsParametersHelper.DictToParametersString(new Dictionary<string, string> { { "password", "a&b=c" } }));
         }
 
         private class Timed : OperationBase
