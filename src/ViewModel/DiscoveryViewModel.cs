@@ -628,11 +628,11 @@ namespace DeploymentTool.ViewModel
                 // Starts with empty credentials; a 401 or 403 response later replaces them with
                 // the ones typed into the authentication dialog.
                 var loader = new ConfigAppLoader { BaseUrl = url, Credential = new NetworkCredential() };
-                StartApp(loader, browserPreference, device.DefaultBrowser, "");
+                StartApp(loader, browserPreference, device.DefaultBrowser, device, "");
             }
         }
 
-        private void StartApp(ConfigAppLoader loader, BrowserPreference launcherBrowserPreference, string cameraDefaultBrowser, string runArgs = "")
+        private void StartApp(ConfigAppLoader loader, BrowserPreference launcherBrowserPreference, string cameraDefaultBrowser, Device device, string runArgs = "")
         {
             loader.StartApp(runArgs, () =>
             {
@@ -663,7 +663,7 @@ namespace DeploymentTool.ViewModel
                         if (dialogResult)
                         {
                             loader.Credential = new NetworkCredential(usernameDialog, passwordDialog);
-                            StartApp(loader, launcherBrowserPreference, cameraDefaultBrowser, runArgs);
+                            StartApp(loader, launcherBrowserPreference, cameraDefaultBrowser, device, runArgs);
                         }
                     }));
                     // Returning here skips StartingApp(1) and the browser launch, so a retry that
@@ -696,12 +696,12 @@ namespace DeploymentTool.ViewModel
                             else
                             {
                                 //camera on IE or on Automatic with IE available
-                                StartBrowserIE(url, launcherBrowserPreference);
+                                StartBrowserIE(url, device, launcherBrowserPreference);
                             }
                         }
                         else if (userSettings.BrowserPreference == BrowserPreference.IE.ToString())
                         {
-                            StartBrowserIE(url, launcherBrowserPreference);
+                            StartBrowserIE(url, device, launcherBrowserPreference);
                         }
                         else if (userSettings.BrowserPreference == BrowserPreference.Default.ToString())
                         {
@@ -709,11 +709,11 @@ namespace DeploymentTool.ViewModel
                         }
                         else
                         {
-                            StartBrowserIE(url, launcherBrowserPreference);
+                            StartBrowserIE(url, device, launcherBrowserPreference);
                         }
                         break;
                     case BrowserPreference.IE:
-                        StartBrowserIE(url, launcherBrowserPreference);
+                        StartBrowserIE(url, device, launcherBrowserPreference);
                         break;
                     case BrowserPreference.Default:
                         StartBrowserOSDefault(url);
@@ -722,7 +722,7 @@ namespace DeploymentTool.ViewModel
             });
         }
 
-        private void StartBrowserIE(string url, BrowserPreference chosenBrowser)
+        private void StartBrowserIE(string url, Device device, BrowserPreference chosenBrowser)
         {
             try
             {
@@ -730,10 +730,9 @@ namespace DeploymentTool.ViewModel
             }
             catch
             {
-                // Any failure to start Internet Explorer lands here; SelectedDevices.First()
-                // throws if no device is selected at that moment, because the page may have been
-                // opened for a device outside the selection.
-                PopupHelper.ShowWarningIEDialog(SelectedDevices.First(), chosenBrowser);
+                // Any failure to start Internet Explorer lands here; the warning is about the
+                // device whose page was opened, which may be outside the selection.
+                PopupHelper.ShowWarningIEDialog(device, chosenBrowser);
             }
         }
 
