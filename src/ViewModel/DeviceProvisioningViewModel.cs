@@ -228,9 +228,8 @@ namespace DeploymentTool.ViewModel
             if (!obj.IsChecked.HasValue) return;
             foreach (var device in SelectedDevices)
             {
-                // The first encoder met stops the whole loop. Devices handled before it keep their
-                // added or removed default channel.
-                if (device.IsEncoder()) return;
+                // Encoders are skipped; only the other devices get or lose their default channel.
+                if (device.IsEncoder()) continue;
 
                 if (obj.IsChecked.Value)
                 {
