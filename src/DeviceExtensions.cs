@@ -322,9 +322,9 @@ namespace DeploymentTool
         }
 
         /// <summary>
-        /// Pairs a WS-Discovery entry with its Onvif counterpart found by shared IP or LLA. It
-        /// returns the WS-Discovery entry with the Onvif port merged in, or null when they do not
-        /// pair.
+        /// Pairs a WS-Discovery entry with its counterpart of another protocol found by shared IP or
+        /// LLA. It returns that other, extended entry with the WS-Discovery entry's port merged in
+        /// as its Onvif port, or null when they do not pair.
         /// </summary>
         public static Device PreferredDevice(this Device d1, Device d2)
         {
