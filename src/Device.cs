@@ -1314,7 +1314,7 @@ namespace DeploymentTool
                 && OriginalDNS2 == newDevice.OriginalDNS2
                 && OriginalDHCP == newDevice.OriginalDHCP
                 && OriginalVersion == newDevice.OriginalVersion
-                && OriginalMACAddress == newDevice.MACAddress
+                && OriginalMACAddress == newDevice.OriginalMACAddress
                 && IsFirstLogin == newDevice.IsFirstLogin
                 && CanSetPassword == newDevice.CanSetPassword
                 );
