@@ -53,11 +53,12 @@ namespace DeploymentTool.Utilities
                 chunks.Add(chunk);
             }
 
-            // Remaining chunk
+            // Remaining chunk, only when bytes are left over
             var remainingChunkLength = (int)(fileSize - position);
             var remainingChunk = new byte[remainingChunkLength];
             System.Array.Copy(allContent, position, remainingChunk, 0, remainingChunkLength);
-            chunks.Add(remainingChunk);
+            if (remainingChunkLength > 0)
+                chunks.Add(remainingChunk);
 
             return true;
         }
