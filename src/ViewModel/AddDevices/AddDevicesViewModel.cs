@@ -173,9 +173,7 @@ namespace DeploymentTool.ViewModel.AddDevices
         {
             get
             {
-                // string.Format with no arguments still parses the name, so braces in Name can
-                // throw.
-                return string.Format(Device.Name);
+                return Device.Name;
             }
         }
 
