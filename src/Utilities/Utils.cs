@@ -883,7 +883,7 @@ namespace DeploymentTool.Utilities
             {
                 string tempFolder = Path.GetTempPath();
 
-                ZipFile zipFile = ZipFile.Read(ZipPath);
+                using ZipFile zipFile = ZipFile.Read(ZipPath);
                 // A fresh GUID folder for each call keeps separate packages from overwriting each
                 // other's files.
                 string extractPath = Path.Combine(tempFolder, "DiscoveryBrowser_upgradeFiles", Guid.NewGuid().ToString());
