@@ -330,8 +330,8 @@ namespace DeploymentTool
 
         protected List<int> _ChannelsAdded = new List<int>();
         /// <summary>
-        /// Replacing the list raises Added and AddedStr. AddChannel and RemoveChannel change the
-        /// existing instance instead.
+        /// Replacing the list raises Added, AddedStr, IsChannelsAddedChanged and IsModified.
+        /// AddChannel and RemoveChannel change the existing instance instead.
         /// </summary>
         public List<int> ChannelsAdded
         {
@@ -450,6 +450,8 @@ namespace DeploymentTool
         private void RaisePropertyChanged_Added()
         {
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Added)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsChannelsAddedChanged)));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsModified)));
             RaisePropertyChanged_IsAddedChanged();
         }
 
