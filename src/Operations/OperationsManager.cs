@@ -58,6 +58,8 @@ namespace DeploymentTool.Operations
 
         private void Dispose()
         {
+            _timer.Stop();
+            _timer.Tick -= _timer_Tick;
         }
 
         /// <summary>
