@@ -140,6 +140,7 @@ namespace DeploymentTool.Utilities
             }
 
             // Each run gets a new token source, so Stop only cancels the run that is current.
+            GlobalCancellationTokenSource?.Dispose();
             GlobalCancellationTokenSource = new CancellationTokenSource();
             await Task.Run(() =>
             {
@@ -154,7 +155,8 @@ namespace DeploymentTool.Utilities
                     {
                         var retrieveNetworkCameras = Connection.DiscoveryStep(ipToDiscover: NIC.IP, token: GlobalCancellationToken);
 
-                        retrieveNetworkCameras.Wait();
+                        // Waits without throwing, so a failed or cancelled step is counted below.
+                        Task.WhenAny(retrieveNetworkCameras).Wait();
 
                         if (retrieveNetworkCameras.Status != TaskStatus.RanToCompletion)
                         {
@@ -336,12 +338,13 @@ namespace DeploymentTool.Utilities
                 }
 
                 // Reached whether the loop finishes or throws, so a failed run does not block
-                // later discoveries.
+                // later discoveries. The token is not passed to Task.Run, so a Stop before the
+                // task starts cannot skip this.
                 lock (DiscoveryRunningLock)
                 {
                     DiscoveryRunning = false;
                 }
-            }, GlobalCancellationToken);
+            });
         }
 
         internal void RemoveDiscoveryRunningChangedHandler()
