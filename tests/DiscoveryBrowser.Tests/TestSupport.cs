@@ -67,7 +67,8 @@ namespace DiscoveryBrowser.Tests
 
     /// <summary>
     /// An HTTPS server on 127.0.0.1 with the self-signed Data/localhost.pfx, answering every request with Body,
-    /// for the setup page's manifest, which is always fetched over HTTPS.
+    /// for the setup page's manifest, which is always fetched over HTTPS. The test classes run one at a time
+    /// (xunit.runner.json): under Mono, LocalConnection's address-change handler can close another socket's descriptor.
     /// </summary>
     internal sealed class HttpsServer : IDisposable
     {
