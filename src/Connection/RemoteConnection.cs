@@ -70,14 +70,14 @@ namespace DeploymentTool.Connection
                 _CurrentNetworkInterface = value;
                 // Devices is replaced by the interface's own collection, not copied, so discovery
                 // results on that interface appear directly in Devices.
-                Devices = value == null ? new System.Collections.ObjectModel.ObservableCollection<Device>() : NicData[value].Devices;
+                Devices = value == null ? new ObservableCollection<Device>() : NicData[value].Devices;
                 if (PropertyChanged != null)
                     PropertyChanged(this, new PropertyChangedEventArgs("CurrentNetworkInterface"));
             }
         }
         public LastConnectionError LastError { get; protected set; }
 
-        public System.Collections.ObjectModel.ObservableCollection<Device> Devices { get; protected set; } = new System.Collections.ObjectModel.ObservableCollection<Device>();
+        public ObservableCollection<Device> Devices { get; protected set; } = new ObservableCollection<Device>();
         private Dictionary<NetworkInterfaceDescriptor, NicUtility> NicData = new Dictionary<NetworkInterfaceDescriptor, NicUtility>();
 
         private CookieContainer Cookies = new CookieContainer();
@@ -224,7 +224,7 @@ namespace DeploymentTool.Connection
                 string dvrVersion = "0.0.0.0";
 
                 Exception lastexcept = null;
-                bool errorNotImplementedCcmDiscoveryGetVersion = false;
+                bool errorNotImplementedProvisioningGetVersion = false;
 
                 lock (Cookies)
                 {
@@ -448,10 +448,10 @@ namespace DeploymentTool.Connection
                                                 // UnsupportedDevice2 in the finally block.
                                                 if (respObject is JArray)
                                                 {
-                                                    JToken token1 = (respObject as JArray).FirstOrDefault(e => e.SelectToken("Provisioning") != null);
-                                                    if (token1 != null)
+                                                    JToken provisioningEntry = (respObject as JArray).FirstOrDefault(e => e.SelectToken("Provisioning") != null);
+                                                    if (provisioningEntry != null)
                                                     {
-                                                        dvrVersion = token1.SelectToken("Provisioning").ToString();
+                                                        dvrVersion = provisioningEntry.SelectToken("Provisioning").ToString();
                                                         result = Utils.CheckDvrVersion(dvrVersion);
                                                     }
                                                     else
@@ -461,7 +461,7 @@ namespace DeploymentTool.Connection
                                                 }
                                                 else if ((respObject as JObject)["failReason"].ToString() == "not_implemented")
                                                 {
-                                                    errorNotImplementedCcmDiscoveryGetVersion = true;
+                                                    errorNotImplementedProvisioningGetVersion = true;
                                                 }
                                                 else
                                                 {
@@ -488,7 +488,7 @@ namespace DeploymentTool.Connection
                             // The not_implemented check comes first, because in that case result
                             // is still true after the try block and would otherwise count as
                             // success.
-                            if (errorNotImplementedCcmDiscoveryGetVersion)
+                            if (errorNotImplementedProvisioningGetVersion)
                             {
                                 result = false;
                                 newError = LastConnectionError.UnsupportedDevice2;
@@ -857,14 +857,14 @@ namespace DeploymentTool.Connection
                     {
                         using (token.Register(() => request.Abort()))
                         {
-                            using (HttpWebResponse httpresspone = (HttpWebResponse)request.GetResponse())
+                            using (HttpWebResponse resp = (HttpWebResponse)request.GetResponse())
                             {
-                                using (Stream dataStream = httpresspone.GetResponseStream())
+                                using (Stream dataStream = resp.GetResponseStream())
                                 {
                                     using (StreamReader reader = new StreamReader(dataStream))
                                     {
                                         string responseFromServer = reader.ReadToEnd();
-                                        result.HttpStatus = (int)httpresspone.StatusCode;
+                                        result.HttpStatus = (int)resp.StatusCode;
                                         var respObject = JArray.Parse(responseFromServer);
                                         // The upgrade is considered started only if the response
                                         // array holds an upgradeGuid entry. Otherwise Success
@@ -1098,11 +1098,11 @@ namespace DeploymentTool.Connection
                                     using (StreamReader reader = new StreamReader(dataStream))
                                     {
                                         string responseFromServer = reader.ReadToEnd();
-                                        JObject jjson = JObject.Parse(responseFromServer);
+                                        JObject json = JObject.Parse(responseFromServer);
 
                                         // A missing key or a non-numeric channel throws here, and
                                         // the whole reload then returns false.
-                                        var cameras = jjson["addedCameras"].Children().ToList();
+                                        var cameras = json["addedCameras"].Children().ToList();
 
                                         // The added-camera list is rebuilt from scratch on every
                                         // reload.
@@ -1117,7 +1117,7 @@ namespace DeploymentTool.Connection
                                         }
 
                                         List<NetworkInterfaceDescriptor> Ifaces = new List<NetworkInterfaceDescriptor>();
-                                        foreach (JToken netiface in jjson["interfaces"].Children().ToList())
+                                        foreach (JToken netiface in json["interfaces"].Children().ToList())
                                         {
                                             // Each interface is parsed in its own try block, so
                                             // one malformed entry only drops that interface.
@@ -1133,7 +1133,7 @@ namespace DeploymentTool.Connection
                                             }
                                             catch (Exception)
                                             {
-                                                Logger.Error(String.Format("ReloadDvrInformations - skipping invalid interface"));
+                                                Logger.Error("ReloadDvrInformations - skipping invalid interface");
                                             }
                                         }
                                         Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
@@ -1152,12 +1152,12 @@ namespace DeploymentTool.Connection
                                                 }
                                             }
 
-                                            Information.DeviceName = jjson["deviceName"].ToString();
+                                            Information.DeviceName = json["deviceName"].ToString();
                                             // Firmware upgrades are always limited to one task at
                                             // a time.
                                             Information.UpgradeMaximumTaskNumber = 1;
-                                            Information.AvailableHybridSlots = int.Parse(jjson["availableIPSlots"].ToString());
-                                            Information.AvailableIPSlots = int.Parse(jjson["availableHybridSlots"].ToString());
+                                            Information.AvailableHybridSlots = int.Parse(json["availableIPSlots"].ToString());
+                                            Information.AvailableIPSlots = int.Parse(json["availableHybridSlots"].ToString());
 
                                             Messenger.Default.Send(new DvrInformationsLoadedMessage(Information));
                                         }));
@@ -1182,7 +1182,7 @@ namespace DeploymentTool.Connection
 
         private static ObservableCollection<AddDeviceErrorItem> CreateDeviceErrorList(IEnumerable<Device> devicesToAdd, JArray json)
         {
-            ObservableCollection<AddDeviceErrorItem> errorMessage = new ObservableCollection<AddDeviceErrorItem>();
+            ObservableCollection<AddDeviceErrorItem> errors = new ObservableCollection<AddDeviceErrorItem>();
             int addedDevicesJsonResultIndex = 0;
             foreach (Device device in devicesToAdd)
             {
@@ -1198,13 +1198,13 @@ namespace DeploymentTool.Connection
                 IEnumerable<AddDeviceErrorItem> deviceErrors = AddDevicesResponse_GetErrorsForSingleResponse(device, json[addedDevicesJsonResultIndex]);
                 foreach (AddDeviceErrorItem err in deviceErrors)
                 {
-                    errorMessage.Add(err);
+                    errors.Add(err);
                 }
 
                 addedDevicesJsonResultIndex++;
             }
 
-            return errorMessage;
+            return errors;
         }
 
         private static IEnumerable<AddDeviceErrorItem> AddDevicesResponse_GetErrorsForSingleResponse(IDevice device, JToken singleResponse)
@@ -1282,8 +1282,7 @@ namespace DeploymentTool.Connection
         {
             JToken success = jtoken["success"];
 
-            bool ret = success != null && success.ToString().ToLower().Equals("true");
-            return ret;
+            return success != null && success.ToString().ToLower().Equals("true");
         }
 
         private static bool AddDevice_TryGetErrorDescription(JToken failreasonToken, out string error)
@@ -1320,7 +1319,7 @@ namespace DeploymentTool.Connection
 
         private static string GetJsonForAddDevices(IEnumerable<Device> devices)
         {
-            string result = new JObject(new JProperty("devices",
+            return new JObject(new JProperty("devices",
             new JArray(from device in devices
                        select new JObject(
                            new JProperty("VendorName", device.Brand),
@@ -1335,7 +1334,6 @@ namespace DeploymentTool.Connection
                            new JProperty("videoSources", new JArray(GetListOfVideoSourceToAdd(device))),
                            new JProperty("DiscoveryProtocol", device.DiscoveryProtocol)
                        )))).ToString();
-            return result;
         }
 
         private static List<int> GetListOfVideoSourceToAdd(Device device)
@@ -1451,7 +1449,7 @@ namespace DeploymentTool.Connection
                                             // names, which is replaced with the localized text.
                                             if (name.Contains("<<ip_video>>"))
                                             {
-                                                name = name.Replace("<<ip_video>>", DeploymentTool.Localization.Strings.Ip_Camera);
+                                                name = name.Replace("<<ip_video>>", Strings.Ip_Camera);
                                             }
 
                                             // Only the address element is optional. A missing
