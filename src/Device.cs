@@ -676,7 +676,7 @@ namespace DeploymentTool
                 _MACAddress = value;
                 // Empty strings and values starting with "Onvif_" pass without the MAC format
                 // check.
-                IsMACAddressValid = _MACAddress == "" || _MACAddress.StartsWith("Onvif_") || Utils.IsValidMACAddress(_MACAddress);
+                IsMACAddressValid = _MACAddress == "" || _MACAddress.StartsWith(Constants.FakeMacAddressPrefixOnvif) || Utils.IsValidMACAddress(_MACAddress);
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(MACAddress)));
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsMACAddressChanged)));
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsModified)));

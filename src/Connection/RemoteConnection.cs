@@ -977,7 +977,7 @@ namespace DeploymentTool.Connection
                                         IList<AddDeviceErrorItem> errors = null;
 
                                         //Object of different type if error at global level:
-                                        if (respObject.Count() == 1 && respObject.SelectToken("failReason") != null)
+                                        if (respObject.Count() == 1 && respObject.SelectToken(Constants.AddDevices_RetValues_FailReason) != null)
                                         {
                                             isGlobalError = true;
                                         }
@@ -1055,26 +1055,26 @@ namespace DeploymentTool.Connection
 
         private static bool AddDevicesResponse_IsTooManyCameraError(JToken jtoken)
         {
-            JToken failreason = jtoken["failReason"];
+            JToken failreason = jtoken[Constants.AddDevices_RetValues_FailReason];
 
             if (failreason == null)
             {
                 return false;
             }
 
-            return failreason.ToString() == "too_many_cameras";
+            return failreason.ToString() == Constants.AddDevices_Errors_TooManyCameras;
         }
 
         private static bool AddDevicesResponse_IsConfigLockedError(JToken jtoken)
         {
-            JToken failreason = jtoken["failReason"];
+            JToken failreason = jtoken[Constants.AddDevices_RetValues_FailReason];
 
             if (failreason == null)
             {
                 return false;
             }
 
-            return failreason.ToString() == "config_locked";
+            return failreason.ToString() == Constants.AddDevices_Errors_ConfigLocked;
         }
 
         public bool ReloadDvrInformations()
@@ -1211,12 +1211,12 @@ namespace DeploymentTool.Connection
         {
             List<AddDeviceErrorItem> errors = new List<AddDeviceErrorItem>();
 
-            JToken successJT = singleResponse["success"];
+            JToken successJT = singleResponse[Constants.AddDevices_RetValues_Success];
             // Errors are produced only when success is explicitly "false". An entry without a
             // success field yields no error.
             if (successJT != null && successJT.ToString().ToLower().Equals("false"))
             {
-                JToken failreasonToken = singleResponse["failReason"];
+                JToken failreasonToken = singleResponse[Constants.AddDevices_RetValues_FailReason];
                 if (failreasonToken != null)
                 {
                     string error;
@@ -1224,7 +1224,7 @@ namespace DeploymentTool.Connection
                     {
                         errors.Add(new AddDeviceErrorItem(device.DeviceClass, device.Name, error));
                     }
-                    else if (failreasonToken.ToString() == "already_added" || failreasonToken.ToString() == "out_of_range")
+                    else if (failreasonToken.ToString() == Constants.AddDevices_Errors_AlreadyAdded || failreasonToken.ToString() == Constants.AddDevices_Errors_OutOfRange)
                     {
                         errors.AddRange(AddDevicesResponse_GetAlreadyAddedErrors(device, singleResponse));
                     }
@@ -1238,8 +1238,8 @@ namespace DeploymentTool.Connection
         {
             List<AddDeviceErrorItem> errors = new List<AddDeviceErrorItem>();
 
-            JToken duplicatedChannels = singleResponse["duplicate"];
-            JToken outOfRangeChannels = singleResponse["outOfRange"];
+            JToken duplicatedChannels = singleResponse[Constants.AddDevices_RetValues_Duplicate];
+            JToken outOfRangeChannels = singleResponse[Constants.AddDevices_RetValues_OutOfRange];
 
             if (duplicatedChannels != null)
             {
@@ -1280,7 +1280,7 @@ namespace DeploymentTool.Connection
 
         private static bool AddDevicesResponse_IsSuccess(JToken jtoken)
         {
-            JToken success = jtoken["success"];
+            JToken success = jtoken[Constants.AddDevices_RetValues_Success];
 
             return success != null && success.ToString().ToLower().Equals("true");
         }
@@ -1293,21 +1293,21 @@ namespace DeploymentTool.Connection
 
             switch (failreasonToken.ToString())
             {
-                case "unsupported_model":
+                case Constants.AddDevices_Errors_UnsupportedModel:
                     error = Strings.AddDevices_Errors_UnsupportedModel;
                     break;
-                case "not_authorized":
+                case Constants.AddDevices_Errors_NotAuthorized:
                     error = Strings.AddDevices_Errors_NotAuthorized;
                     break;
-                case "not_reachable":
+                case Constants.AddDevices_Errors_NotReachable:
                     error = Strings.AddDevices_Errors_NotReachable;
                     break;
-                case "too_many_cameras":
+                case Constants.AddDevices_Errors_TooManyCameras:
                     error = Strings.AddDevices_Errors_TooManyCameras;
                     break;
                 // Non-error
-                case "already_added":
-                case "out_of_range":
+                case Constants.AddDevices_Errors_AlreadyAdded:
+                case Constants.AddDevices_Errors_OutOfRange:
                     error = null;
                     return false;
                 default:

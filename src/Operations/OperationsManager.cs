@@ -539,7 +539,7 @@ namespace DeploymentTool.Operations
                     if (!response.Success)
                     {
                         Logger.Debug($"FIRST CHUNK ERROR ({httpParams["IP"]})");
-                        if (response.Error == "camera-not-authorized")
+                        if (response.Error == FirmwareUpgradeConstants.Error_CameraNotAuthorized)
                         {
                             op.SetFailed(OperationErrorType.FirmwareUploadAuthErr);
                         }
@@ -564,19 +564,19 @@ namespace DeploymentTool.Operations
                     {
                         Logger.Error($"ERROR => CHUNK #{chunkNumber} FAILED ({device.ReachableAddress}); UpgradeGuid={upgradeGuid} - errmsg: {response.Error}");
                         // Set the correct error message if it's a connection error, else generic error.
-                        if (response.Error == "SendTimeout_expired")
+                        if (response.Error == FirmwareUpgradeConstants.Error_TimeoutError)
                         {
                             op.SetFailed(OperationErrorType.FirmwareUploadTimeout);
                         }
-                        else if (response.Error == "communication_error")
+                        else if (response.Error == FirmwareUpgradeConstants.Error_CommunicationError)
                         {
                             op.SetFailed(OperationErrorType.FirmwareUploadCommErr);
                         }
-                        else if (response.Error == "camera-not-authorized")
+                        else if (response.Error == FirmwareUpgradeConstants.Error_CameraNotAuthorized)
                         {
                             op.SetFailed(OperationErrorType.FirmwareUploadAuthErr);
                         }
-                        else if (response.Error == "invalid_file")
+                        else if (response.Error == FirmwareUpgradeConstants.Error_InvalidFile)
                         {
                             op.SetFailed(OperationErrorType.FirmwareFileNotValid);
                         }

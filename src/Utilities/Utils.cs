@@ -202,7 +202,7 @@ namespace DeploymentTool.Utilities
                 {
                     canSetMAC = bool.Parse(deviceJson["canSetMAC"].ToString());
                 }
-                var maxNameLength = 15;
+                var maxNameLength = Constants.MaxNameLengthOldDevices;
                 if (deviceJson["MaxNameLength"] != null)
                 {
                     maxNameLength = int.Parse(deviceJson["MaxNameLength"].ToString());
@@ -1037,15 +1037,15 @@ namespace DeploymentTool.Utilities
 
             var physicalAddress = string.Join(":", networkInterface.GetPhysicalAddress().GetAddressBytes().Select(b => b.ToString("X2")));
 
-            return !(physicalAddress.StartsWith("00:05:69") //VMWare
-                    || physicalAddress.StartsWith("00:0C:29") //VMWare
-                    || physicalAddress.StartsWith("00:50:56") //VMWare
-                    || physicalAddress.StartsWith("00:1C:42") //Parallels
-                    || physicalAddress.StartsWith("00:03:FF") //Microsoft Virtual PC
-                    || physicalAddress.StartsWith("00:0F:4B") //Virtual Iron
-                    || physicalAddress.StartsWith("00:16:3E") //Red Hat/Xen
-                    || physicalAddress.StartsWith("08:00:27") //VirtualBox
-                    || physicalAddress.StartsWith("0A:00:27")); //VirtualBox
+            return !(physicalAddress.StartsWith(Constants.VmWarePhysicalAddress1) //VMWare
+                    || physicalAddress.StartsWith(Constants.VmWarePhysicalAddress2) //VMWare
+                    || physicalAddress.StartsWith(Constants.VmWarePhysicalAddress3) //VMWare
+                    || physicalAddress.StartsWith(Constants.ParallelsPhysicalAddress) //Parallels
+                    || physicalAddress.StartsWith(Constants.MicrosoftVirtualPCPhysicalAddress) //Microsoft Virtual PC
+                    || physicalAddress.StartsWith(Constants.VirtualIronPhysicalAddress) //Virtual Iron
+                    || physicalAddress.StartsWith(Constants.RedHatPhysicalAddress) //Red Hat/Xen
+                    || physicalAddress.StartsWith(Constants.VirtualBoxPhysicalAddress) //VirtualBox
+                    || physicalAddress.StartsWith(Constants.VirtualBoxPhysicalAddress2)); //VirtualBox
         }
 
         /// <summary>

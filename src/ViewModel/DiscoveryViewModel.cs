@@ -336,7 +336,7 @@ namespace DeploymentTool.ViewModel
             RaisePropertyChanged("HeaderMessage");
             RaisePropertyChanged("DevicesVM");
 
-            Messenger.Default.Send<StringMessage>(new StringMessage("AddDevicesModelChanged"));
+            Messenger.Default.Send<StringMessage>(new StringMessage(MessageConstants.AddDevicesModelChanged));
         }
 
         #endregion
@@ -354,7 +354,7 @@ namespace DeploymentTool.ViewModel
         /// </summary>
         private void SelectAll()
         {
-            Messenger.Default.Send<StringMessage>(new StringMessage("SelectAll"));
+            Messenger.Default.Send<StringMessage>(new StringMessage(MessageConstants.SelectAll));
         }
 
         /// <summary>
@@ -367,7 +367,7 @@ namespace DeploymentTool.ViewModel
         /// </summary>
         private void ClearFilter()
         {
-            Messenger.Default.Send<StringMessage>(new StringMessage("ClearFilter"));
+            Messenger.Default.Send<StringMessage>(new StringMessage(MessageConstants.ClearFilter));
         }
 
         /// <summary>
@@ -380,7 +380,7 @@ namespace DeploymentTool.ViewModel
         /// </summary>
         private void ClearFilters()
         {
-            Messenger.Default.Send<StringMessage>(new StringMessage("ClearFilters"));
+            Messenger.Default.Send<StringMessage>(new StringMessage(MessageConstants.ClearFilters));
             if (ClearFiltersCommand != null)
                 ClearFiltersCommand.RaiseCanExecuteChanged();
         }
@@ -417,7 +417,7 @@ namespace DeploymentTool.ViewModel
         /// </summary>
         private void UnselectAll()
         {
-            Messenger.Default.Send<StringMessage>(new StringMessage("UnselectAll"));
+            Messenger.Default.Send<StringMessage>(new StringMessage(MessageConstants.UnselectAll));
         }
 
         /// <summary>
@@ -425,7 +425,7 @@ namespace DeploymentTool.ViewModel
         /// </summary>
         private void UnselectAllButUnmodified()
         {
-            Messenger.Default.Send<StringMessage>(new StringMessage("UnselectAllButUnmodified"));
+            Messenger.Default.Send<StringMessage>(new StringMessage(MessageConstants.UnselectAllButUnmodified));
         }
 
         /// <summary>
@@ -448,7 +448,7 @@ namespace DeploymentTool.ViewModel
         /// </summary>
         private void Refresh()
         {
-            Messenger.Default.Send<StringMessage>(new StringMessage("Refresh"));
+            Messenger.Default.Send<StringMessage>(new StringMessage(MessageConstants.Refresh));
         }
 
 
@@ -589,7 +589,7 @@ namespace DeploymentTool.ViewModel
                 }
             }
 
-            Messenger.Default.Send<StringMessage>(new StringMessage("Reset"));
+            Messenger.Default.Send<StringMessage>(new StringMessage(MessageConstants.Reset));
         }
 
         /// <summary>
