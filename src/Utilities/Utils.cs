@@ -3,7 +3,6 @@ using System.Collections;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Globalization;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Management;
@@ -23,7 +22,6 @@ using Microsoft.Win32;
 using Ionic.Zip;
 using Newtonsoft.Json.Linq;
 using CommonServiceLocator;
-using DeploymentTool.Utilities;
 using CameraConfigurators.Common;
 using DeploymentTool.Connection;
 
@@ -36,18 +34,18 @@ namespace DeploymentTool.Utilities
     {
         private class InterfaceVersion
         {
-            public int A;
-            public int B;
-            public int C;
-            public int D;
+            public int Major;
+            public int Minor;
+            public int Build;
+            public int Revision;
             public bool IsValid { get; protected set; }
 
-            public InterfaceVersion(int a, int b, int c, int d)
+            public InterfaceVersion(int major, int minor, int build, int revision)
             {
-                A = a;
-                B = b;
-                C = c;
-                D = d;
+                Major = major;
+                Minor = minor;
+                Build = build;
+                Revision = revision;
                 IsValid = true;
             }
 
@@ -55,10 +53,10 @@ namespace DeploymentTool.Utilities
             {
                 IsValid = false;
 
-                A = 0;
-                B = 0;
-                C = 0;
-                D = 0;
+                Major = 0;
+                Minor = 0;
+                Build = 0;
+                Revision = 0;
 
                 string[] parts = version.Split('.');
                 // Exactly four parts are required. "1.0.0" and "1.0.0.0.1" both leave IsValid
@@ -71,17 +69,17 @@ namespace DeploymentTool.Utilities
                // Each TryParse writes straight into its field, so a failure partway leaves the
                // earlier fields set. IsValid stays false in that case, and callers check it before
                // comparing.
-               if (!int.TryParse(parts[0], out A)) return;
-               if (!int.TryParse(parts[1], out B)) return;
-               if (!int.TryParse(parts[2], out C)) return;
-               if (!int.TryParse(parts[3], out D)) return;
+               if (!int.TryParse(parts[0], out Major)) return;
+               if (!int.TryParse(parts[1], out Minor)) return;
+               if (!int.TryParse(parts[2], out Build)) return;
+               if (!int.TryParse(parts[3], out Revision)) return;
 
                 IsValid = true;
             }
 
             public bool IsInterfaceCompatible(InterfaceVersion v2)
             {
-                return (this.A == v2.A && this.B == v2.B && this.C <= v2.C);
+                return (this.Major == v2.Major && this.Minor == v2.Minor && this.Build <= v2.Build);
             }
         }
         /// <summary>
@@ -102,7 +100,7 @@ namespace DeploymentTool.Utilities
         public static bool CheckCcmVersion(string version)
         {
             // A malformed string fails through IsValid before any comparison is made.
-            Utils.InterfaceVersion compatVersion = new InterfaceVersion(version);
+            InterfaceVersion compatVersion = new InterfaceVersion(version);
             return compatVersion.IsValid && Utils.CcmVersion.IsInterfaceCompatible(compatVersion);
         }
 
@@ -116,7 +114,7 @@ namespace DeploymentTool.Utilities
 
         public static bool CheckDvrVersion(string version)
         {
-            Utils.InterfaceVersion compatVersion = new InterfaceVersion(version);
+            InterfaceVersion compatVersion = new InterfaceVersion(version);
             return compatVersion.IsValid && Utils.DvrVersion.IsInterfaceCompatible(compatVersion);
         }
 
@@ -131,7 +129,7 @@ namespace DeploymentTool.Utilities
                 FileInfo info = new FileInfo(filePath);
                 if (!info.Exists)
                 {
-                    errorMessage = string.Format(DeploymentTool.Localization.Strings.FwUpgradeError_FileNotFound, filePath);
+                    errorMessage = string.Format(Strings.FwUpgradeError_FileNotFound, filePath);
                     sizeInBytes = -1;
                     return false;
                 }
@@ -145,7 +143,7 @@ namespace DeploymentTool.Utilities
             catch (Exception ex)
             {
                 Logger.LogException(ex);
-                errorMessage = string.Format(DeploymentTool.Localization.Strings.FwUpgradeError_FileNotFound, filePath);
+                errorMessage = string.Format(Strings.FwUpgradeError_FileNotFound, filePath);
                 sizeInBytes = -1;
                 return false;
             }
@@ -190,8 +188,8 @@ namespace DeploymentTool.Utilities
                 var videoSources = int.Parse(deviceJson["videoSources"].ToString());
                 var canBlink = bool.Parse(deviceJson["canSendBlink"].ToString());
                 var setupPage = deviceJson["SetupPage"].ToString();
-                var setupUseRMSp = bool.Parse(deviceJson["SetupIsHttps"].ToString());
-                var proxy2sigport = bool.Parse(deviceJson["ProxyHas2Port"].ToString());
+                var setupIsHttps = bool.Parse(deviceJson["SetupIsHttps"].ToString());
+                var proxyHas2Port = bool.Parse(deviceJson["ProxyHas2Port"].ToString());
                 var canSendFw = bool.Parse(deviceJson["CanSendFw"].ToString());
                 var hasSetup = bool.Parse(deviceJson["HasSetup"].ToString());
                 var canSetDNS2 = bool.Parse(deviceJson["canSetDNS2"].ToString());
@@ -245,7 +243,7 @@ namespace DeploymentTool.Utilities
 
                 var ipLLA = deviceJson["IpLLA"]?.ToString();
 
-                Device item = new Device(vendorName, displayVendorName, modelName, username, password, modelId, subModelId, serialNumber, macAddress, version, deviceClassId, name, discoveryProtocol, canSetNetwork, sigPort, stationId, dhcp, ip, mask, gate, dns1, dns2, videoSources, canBlink, setupPage, setupUseRMSp, proxy2sigport, canSendFw, hasSetup, canSetDNS1, canSetDNS2, maxNameLength, canSetMAC, isFirstLogin, canSetPassword, defaultBrowser, ipLLA);
+                Device item = new Device(vendorName, displayVendorName, modelName, username, password, modelId, subModelId, serialNumber, macAddress, version, deviceClassId, name, discoveryProtocol, canSetNetwork, sigPort, stationId, dhcp, ip, mask, gate, dns1, dns2, videoSources, canBlink, setupPage, setupIsHttps, proxyHas2Port, canSendFw, hasSetup, canSetDNS1, canSetDNS2, maxNameLength, canSetMAC, isFirstLogin, canSetPassword, defaultBrowser, ipLLA);
                 list.Add(item);
             }
 
@@ -288,7 +286,7 @@ namespace DeploymentTool.Utilities
 
                     }
                 }
-                else if (preferredDevice is object && preferredDevice == newDevice)
+                else if (preferredDevice != null && preferredDevice == newDevice)
                 {
                     Device existingInDevices = devices.FirstOrDefault(e => e.PreferredDevice(newDevice) != null);
                     devicesToReplace.Add(new Tuple<Device, Device>(existingInDevices, newDevice));
@@ -589,31 +587,31 @@ namespace DeploymentTool.Utilities
         /// <returns></returns>
         public static bool IsValidIP(this string ipAddress, string netmask)
         {
-            System.Net.IPAddress ipMask;
+            IPAddress ipMask;
             if (!IPAddress.TryParse(netmask, out ipMask))
             {
                 return false;
             }
-            System.Net.IPAddress ipNetwork;
-            if (!IPAddress.TryParse(ipAddress, out ipNetwork))
+            IPAddress ip;
+            if (!IPAddress.TryParse(ipAddress, out ip))
             {
                 return false;
             }
             // Both BitArrays use the same bit order within each byte, so comparing them index by
             // index lines up each address bit with its mask bit.
-            var maskBytes = new BitArray(ipNetwork.GetAddressBytes());
-            var networkBytes = new BitArray(ipMask.GetAddressBytes());
+            var addressBits = new BitArray(ip.GetAddressBytes());
+            var maskBits = new BitArray(ipMask.GetAddressBytes());
 
             var length = 0;
             var ones = 0;
 
-            for (var i = 0; i < maskBytes.Length; i++)
+            for (var i = 0; i < addressBits.Length; i++)
             {
-                if (!networkBytes.Get(i))
+                if (!maskBits.Get(i))
                 {
                     length++;
 
-                    if (maskBytes.Get(i))
+                    if (addressBits.Get(i))
                     {
                         ones++;
                     }
@@ -835,11 +833,11 @@ namespace DeploymentTool.Utilities
         }
 
 
-        public static bool IsIpAlreadyInUse(ObservableCollection<Device> devices, string network)
+        public static bool IsIpAlreadyInUse(ObservableCollection<Device> devices, string ip)
         {
             foreach (Device gridDevice in devices)
             {
-                if (gridDevice.IpAddress == network)
+                if (gridDevice.IpAddress == ip)
                 {
                     return true;
                 }
@@ -942,12 +940,11 @@ namespace DeploymentTool.Utilities
 
                     descriptor.Ccm = new UpgradeFileDescriptor.CcmNode(vendorName.InnerText, manufacturerId.InnerText);
 
-                    XmlNode listNode = compatibilityNode.SelectSingleNode("compatibilityList");
                     XmlNodeList list = compatibilityNode.SelectNodes("compatibilityList/device");
 
-                    for (int temp = 0; temp < list.Count; temp++)
+                    for (int i = 0; i < list.Count; i++)
                     {
-                        XmlNode device = list[temp];
+                        XmlNode device = list[i];
                         XmlNode modelName = device.SelectSingleNode("modelName");
                         XmlNode modelId = device.SelectSingleNode("modelId");
                         XmlNode subModelId = device.SelectSingleNode("submodelId");
@@ -957,9 +954,8 @@ namespace DeploymentTool.Utilities
 
                         // Compatibility model ids are decimal, unlike the IDCP values. A value
                         // that fails to parse becomes 0.
-                        NumberStyles integer = NumberStyles.Integer;
-                        int.TryParse(modelId.InnerText, integer, CultureInfo.InvariantCulture, out ModelId);
-                        int.TryParse(subModelId.InnerText, integer, CultureInfo.InvariantCulture, out SubmodelId);
+                        int.TryParse(modelId.InnerText, NumberStyles.Integer, CultureInfo.InvariantCulture, out ModelId);
+                        int.TryParse(subModelId.InnerText, NumberStyles.Integer, CultureInfo.InvariantCulture, out SubmodelId);
                         descriptor.Ccm.AddDeviceCompatible(modelName.InnerText, ModelId, SubmodelId);
 
                     }
