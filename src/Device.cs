@@ -44,7 +44,7 @@ namespace DeploymentTool
         private bool? _originalDHCP;
         private string _originalVersion;
 
-        private bool _islIpAddressValid;
+        private bool _isIpAddressValid;
         private bool _isIpAddressDuplicated;
         private bool _isNetmaskValid;
         private bool _isGatewayValid;
@@ -57,7 +57,7 @@ namespace DeploymentTool
 
         public bool IsNotLLAAddress
         {
-            get => DeploymentTool.Utilities.Utils.IsNotLLAAddress(this);
+            get => Utils.IsNotLLAAddress(this);
         }
 
 
@@ -137,7 +137,7 @@ namespace DeploymentTool
                 }
 
                 _status = value;
-                Utilities.Logger.Debug($"Set status of Device {Name} to {value}");
+                Logger.Debug($"Set status of Device {Name} to {value}");
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Status)));
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(StatusDescription)));
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsOperationRunning)));
@@ -151,7 +151,7 @@ namespace DeploymentTool
         /// </summary>
         public void SetStatus(DeviceStatus status)
         {
-            Utilities.Logger.Debug($"Set status of Device {Name} to {status}");
+            Logger.Debug($"Set status of Device {Name} to {status}");
             if (!status.IsOperationRunning())
             {
                 if (status == DeviceStatus.Completed || status == DeviceStatus.FirmwareChangedFromField)
@@ -963,12 +963,12 @@ namespace DeploymentTool
 
         public bool IsIpAddressValid
         {
-            get => _islIpAddressValid;
+            get => _isIpAddressValid;
             set
             {
-                if (value != _islIpAddressValid)
+                if (value != _isIpAddressValid)
                 {
-                    _islIpAddressValid = value;
+                    _isIpAddressValid = value;
                     PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(IsIpAddressValid)));
                 }
             }
@@ -1060,7 +1060,7 @@ namespace DeploymentTool
         {
             // Reads the backing fields, so each flag reflects the last run of its own setter.
             // IsNameValid is computed on every read.
-            get => IsNameValid && _islIpAddressValid && _isNetmaskValid && _isGatewayValid && _isDNS1Valid && _isDNS2Valid && _isMACAddressValid;
+            get => IsNameValid && _isIpAddressValid && _isNetmaskValid && _isGatewayValid && _isDNS1Valid && _isDNS2Valid && _isMACAddressValid;
         }
 
         public bool _IsFirstLogin;

@@ -273,7 +273,7 @@ namespace DeploymentTool
 
         public static bool IsNameIllegal(this Device device)
         {
-            return !Utilities.Utils.IsValidHostname(device.Name);
+            return !Utils.IsValidHostname(device.Name);
         }
 
         public static bool SameDevice(this Device d1, Device d2)
@@ -334,21 +334,19 @@ namespace DeploymentTool
             {
                 if (d1.DiscoveryProtocol == "WS-Discovery" || d2.DiscoveryProtocol == "WS-Discovery")
                 {
-                    // Despite the names, ws holds the device that is not the WS-Discovery one, and
-                    // onvif holds the WS-Discovery one.
-                    Device ws = (d1.DiscoveryProtocol == "WS-Discovery" ? d2 : d1);
-                    Device onvif = (ws == d1 ? d2 : d1);
-                    ws.SupportsOnvif = true;
-                    ws.OnvifPort = onvif.SigPort;
+                    Device extended = (d1.DiscoveryProtocol == "WS-Discovery" ? d2 : d1);
+                    Device wsDiscovery = (extended == d1 ? d2 : d1);
+                    extended.SupportsOnvif = true;
+                    extended.OnvifPort = wsDiscovery.SigPort;
                     // An IP is copied only onto a device with no IP and DHCP not known to be on. A
                     // null DHCP also allows the copy.
-                    if (string.IsNullOrEmpty(ws.OriginalIpAddress) && ws.OriginalDHCP != true)
+                    if (string.IsNullOrEmpty(extended.OriginalIpAddress) && extended.OriginalDHCP != true)
                     {
-                        ws.OriginalIpAddress = onvif.OriginalIpAddress;
-                        ws.IpAddress = onvif.IpAddress;
+                        extended.OriginalIpAddress = wsDiscovery.OriginalIpAddress;
+                        extended.IpAddress = wsDiscovery.IpAddress;
                     }
 
-                    return ws;
+                    return extended;
                 }
             }
 

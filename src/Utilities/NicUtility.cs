@@ -226,13 +226,13 @@ namespace DeploymentTool.Utilities
                                 }
 
                                 // Replace existing entries that could not be updated with the newly discovered devices
-                                foreach (var added in updatedLists.Item3)
+                                foreach (var replaced in updatedLists.Item3)
                                 {
                                     // The new entry goes in at the old entry's index, so its place
                                     // in the grid stays the same.
-                                    var indexOfDetetedModel = Devices.IndexOf(added.Item1);
-                                    Devices.Insert(indexOfDetetedModel, added.Item2);
-                                    Devices.Remove(added.Item1);
+                                    var indexOfReplacedDevice = Devices.IndexOf(replaced.Item1);
+                                    Devices.Insert(indexOfReplacedDevice, replaced.Item2);
+                                    Devices.Remove(replaced.Item1);
                                 }
 
                                 // Check Duplicate IP
