@@ -122,18 +122,18 @@ namespace DeploymentTool.Connection
             GetNetworkInfo();
 
             // Connect diagnostic tool
-            bool IsInitialized = false;
+            bool isInitialized = false;
             // The lock is taken on the default instance created with the field; the field is then
             // swapped for the instance that loads the library from the NCPlugins folder.
             lock (this.NetCamMng)
             {
                 NetCamMng = new NetCamMng(AppDomain.CurrentDomain.BaseDirectory + @"\NCPlugins");
-                IsInitialized = NetCamMng.IsInitialized;
+                isInitialized = NetCamMng.IsInitialized;
             }
 
             // Status moves to Connecting, then to Connected or Failed. The address watcher and
             // refresh timer are started only once the version check passes.
-            if (IsInitialized)
+            if (isInitialized)
             {
                 Status = ConnectionStatus.Connecting;
 
@@ -401,7 +401,7 @@ namespace DeploymentTool.Connection
         /// </summary>
         public Task<List<Device>> DiscoveryStep(string ip, CancellationToken token)
         {
-            return Task<List<Device>>.Run(() =>
+            return Task.Run(() =>
             {
                 lock (NetCamMng)
                 {
@@ -421,7 +421,7 @@ namespace DeploymentTool.Connection
 
         public Task<bool> SendBlinkCommand(IEnumerable<Device> devices)
         {
-            return Task<bool>.Run(() =>
+            return Task.Run(() =>
             {
                 bool status = true;
 
@@ -472,7 +472,7 @@ namespace DeploymentTool.Connection
 
         private Task<LastConnectionError> InternalSendSetPasswordCommand(Device d, string username, string password, string newPassword, bool useLLA)
         {
-            return Task<LastConnectionError>.Run(() =>
+            return Task.Run(() =>
             {
                 LastConnectionError status = LastConnectionError.None;
 
@@ -538,7 +538,7 @@ namespace DeploymentTool.Connection
 
         private Task<bool> InternalSendNetworkConfiguration(Device d, string username, string password, bool useLLA)
         {
-            return Task<bool>.Run(() =>
+            return Task.Run(() =>
             {
                 Logger.Debug(string.Format("Created thread {0}", Thread.CurrentThread.ManagedThreadId));
                 bool status = true;
@@ -574,7 +574,7 @@ namespace DeploymentTool.Connection
 
         public Task<UpgradeResponse> SendFirmwareUpgradeStart(Dictionary<string, string> httpParams, byte[] chunk, CancellationToken token)
         {
-            return Task<UpgradeResponse>.Run(() =>
+            return Task.Run(() =>
             {
                 UpgradeResponse res = new UpgradeResponse();
 
@@ -621,7 +621,7 @@ namespace DeploymentTool.Connection
 
         public Task<UpgradeResponse> SendFirmwareUpgradeChunk(Dictionary<string, string> httpParams, byte[] chunk, CancellationToken token)
         {
-            return Task<UpgradeResponse>.Run(() =>
+            return Task.Run(() =>
             {
                 UpgradeResponse res = new UpgradeResponse();
 

@@ -290,12 +290,10 @@ namespace DeploymentTool.Utilities
                                         using (FileStream fileStream = new FileStream(filePath, FileMode.Create))
                                         {
                                             byte[] buffer = new byte[4096];
-                                            long total = 0;
                                             int read;
 
                                             while ((read = stream.Read(buffer, 0, buffer.Length)) > 0)
                                             {
-                                                total += read;
                                                 fileStream.Write(buffer, 0, read);
                                             }
                                         }
@@ -347,17 +345,17 @@ namespace DeploymentTool.Utilities
                 bool running = false;
                 foreach (var file in Directory.GetFiles(DownloadPath).Where(e => (e != lockFile) && Path.GetFileName(e).StartsWith("file.lock.")))
                 {
-                    int myRunningPid;
+                    int pid;
                     // Names whose suffix is not an integer are ignored and do not count as a
                     // holder.
-                    if (int.TryParse(Path.GetFileName(file).Remove(0, "file.lock.".Length), out myRunningPid))
+                    if (int.TryParse(Path.GetFileName(file).Remove(0, "file.lock.".Length), out pid))
                     {
                         try
                         {
                             // GetProcessById throws ArgumentException for a pid that no longer
                             // exists, so a stale lock counts as released. A reused pid keeps the
                             // folder alive.
-                            if (Process.GetProcessById(myRunningPid) != null)
+                            if (Process.GetProcessById(pid) != null)
                             {
                                 running = true;
                             }

@@ -86,7 +86,7 @@ namespace DeploymentTool.Utilities
                 { "Gateway", device.Gateway },
                 { "DNS1", device.DNS1 },
                 { "DNS2", device.DNS2 },
-                { "DHCP", device.DHCP == null ? null : device.DHCP?.ToString() },
+                { "DHCP", device.DHCP?.ToString() },
 
                 { "ModelName", device.Model },
 
