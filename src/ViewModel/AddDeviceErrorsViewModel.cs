@@ -36,9 +36,9 @@ namespace DeploymentTool.ViewModel
         public string Name { get; }
         public string Error { get; }
 
-        public AddDeviceErrorItem(DeviceClass t, string name, string error)
+        public AddDeviceErrorItem(DeviceClass type, string name, string error)
         {
-            Type = t;
+            Type = type;
             Name = name;
             Error = error;
         }

@@ -84,10 +84,7 @@ namespace DeploymentTool.ViewModel
         }
 
         private bool _PasswordMismatch;
-        /// <summary>
-        /// Hides the base class member; bindings and CanOk use this copy, not the base one.
-        /// </summary>
-        public new bool PasswordMismatch
+        public bool PasswordMismatch
         {
             get
             {
@@ -117,10 +114,9 @@ namespace DeploymentTool.ViewModel
         private bool _ApplyToAll = true;
 
         /// <summary>
-        /// Hides the base class member; defaults to true, and each set recomputes the password
-        /// rules.
+        /// Defaults to true, and each set recomputes the password rules.
         /// </summary>
-        public new bool ApplyToAll
+        public bool ApplyToAll
         {
             get
             {

@@ -166,18 +166,18 @@ namespace DeploymentTool.ViewModel
             }
         }
 
-        public GalaSoft.MvvmLight.CommandWpf.RelayCommand BlinkCommand { get; private set; }
+        public RelayCommand BlinkCommand { get; private set; }
 
-        public GalaSoft.MvvmLight.CommandWpf.RelayCommand<BrowserPreference> ConfigCommand { get; private set; }
+        public RelayCommand<BrowserPreference> ConfigCommand { get; private set; }
 
-        public GalaSoft.MvvmLight.CommandWpf.RelayCommand SetPasswordCommand { get; private set; }
+        public RelayCommand SetPasswordCommand { get; private set; }
 
-	    public GalaSoft.MvvmLight.CommandWpf.RelayCommand RevertSelectedDevicesCommand { get; private set; }
+	    public RelayCommand RevertSelectedDevicesCommand { get; private set; }
 
-        public GalaSoft.MvvmLight.CommandWpf.RelayCommand SelectFirmwareCommand { get; private set; }
+        public RelayCommand SelectFirmwareCommand { get; private set; }
 
 
-		public GalaSoft.MvvmLight.CommandWpf.RelayCommand StartOnvifCommand { get; private set; }
+		public RelayCommand StartOnvifCommand { get; private set; }
 
         public DeviceProvisioningViewModel()
         {
@@ -256,9 +256,9 @@ namespace DeploymentTool.ViewModel
             EndIpAddress = "";
             if (OldSelectedDevices != null)
             {
-                foreach (var olddevices in OldSelectedDevices)
+                foreach (var oldDevice in OldSelectedDevices)
                 {
-                    olddevices.PropertyChanged -= Device_PropertyChanged;
+                    oldDevice.PropertyChanged -= Device_PropertyChanged;
                 }
             }
             // Copied with ToList so the next change still sees this selection and not the live,
@@ -333,8 +333,8 @@ namespace DeploymentTool.ViewModel
             {
                 if (SelectedDevices.Any(d => !d.CanSendBlink))
                 {
-                    var devicesForBlink = SelectedDevices.Where(d => !d.CanSendBlink);                    
-                    PopupHelper.ShowConfirmDialog(Strings.Warning, string.Format(Strings.Blink_SomeDeviceCannotBlink, devicesForBlink.GetDevicesDescription(",")),
+                    var devicesCannotBlink = SelectedDevices.Where(d => !d.CanSendBlink);                    
+                    PopupHelper.ShowConfirmDialog(Strings.Warning, string.Format(Strings.Blink_SomeDeviceCannotBlink, devicesCannotBlink.GetDevicesDescription(",")),
                         out bool? result, new IconStatus { State = "Warning" });
                     // A dismissed dialog (null) counts as a refusal.
                     if (result == null || !result.Value) return;
@@ -364,12 +364,12 @@ namespace DeploymentTool.ViewModel
         private void Config(BrowserPreference browserPreference)
         {
             var settings = new UserSettings();
-            var showDontShowAgainButtonIE = settings.DontShowIEWarning;
+            var dontShowIEWarning = settings.DontShowIEWarning;
             var msg = Utils.GetIEPopupWarningMessage(SelectedDevices.First(), browserPreference);
 
             // On Windows 11 or later, when a browser warning exists and has not been suppressed,
             // the warning dialog is shown instead of sending OpenConfigMessage.
-            if (Utils.IsWin11OrAboveDesktopAndServer && !showDontShowAgainButtonIE && msg != null && msg != string.Empty)
+            if (Utils.IsWin11OrAboveDesktopAndServer && !dontShowIEWarning && msg != null && msg != string.Empty)
             {
                 PopupHelper.ShowWarningIEDialog(SelectedDevices.First(), browserPreference);
             }
@@ -629,10 +629,10 @@ namespace DeploymentTool.ViewModel
                 }
                 if (descriptor.Idcp != null)
                 {
-                    var filteredDevicesToUpgrade2 = devicesToUpgrade.Where(d => d.ModelID == descriptor.Idcp.Model && d.SubModelID == descriptor.Idcp.Type);
-                    if (filteredDevicesToUpgrade2.Count() > 0)
+                    var idcpCompatibleDevices = devicesToUpgrade.Where(d => d.ModelID == descriptor.Idcp.Model && d.SubModelID == descriptor.Idcp.Type);
+                    if (idcpCompatibleDevices.Count() > 0)
                     {
-                        filteredDevicesToUpgrade.AddRange(filteredDevicesToUpgrade2);
+                        filteredDevicesToUpgrade.AddRange(idcpCompatibleDevices);
                     }
                 }
                 if (descriptor.FamilyList != null)

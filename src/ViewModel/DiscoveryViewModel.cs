@@ -510,12 +510,7 @@ namespace DeploymentTool.ViewModel
 
             // Save is enabled only when at least one pending change belongs to a device that is
             // savable and has no running operation, the same set that Save actually submits.
-            bool r = Devices.GetDevicesWithPendingChanges().Where(d => d.IsSavable == true && d.IsOperationRunning == false).Any();
-            if (!r)
-            {
-                return false;
-            }
-            return r;
+            return Devices.GetDevicesWithPendingChanges().Where(d => d.IsSavable == true && d.IsOperationRunning == false).Any();
         }
 
         /// <summary>
@@ -788,7 +783,7 @@ namespace DeploymentTool.ViewModel
         private void SetCheckStateOnEveryDevice()
         {
             bool forceCheck = false;
-            ObservableCollection<DeviceViewModel> devicesToCheck = new ObservableCollection<DeviceViewModel>();
+            ObservableCollection<DeviceViewModel> devicesToCheck;
             if (FilteredItems != null)
                 devicesToCheck = FilteredItems;
             else
@@ -851,8 +846,7 @@ namespace DeploymentTool.ViewModel
             {
               // The number of licenses just selected is summed across all device view models, and
               // HeaderMessage shows it next to the available count.
-              int numberOfSelectedItems = DevicesVM.Sum(d => d.NumberOfJustSelectedLicenses);
-                return numberOfSelectedItems;
+                return DevicesVM.Sum(d => d.NumberOfJustSelectedLicenses);
             }
         }
         public string HeaderMessage
@@ -868,8 +862,7 @@ namespace DeploymentTool.ViewModel
         /// </summary>
         private void UpdateHeaderCheckboxBackValue()
         {
-            var allDVMChanelsVM = new List<ChannelViewModel>();
-            allDVMChanelsVM = DevicesVM.SelectMany(device => device.Channels.ToList()).ToList();
+            var allDVMChanelsVM = DevicesVM.SelectMany(device => device.Channels.ToList()).ToList();
             var allCount = allDVMChanelsVM.Count();
             var allChecked = allDVMChanelsVM.Sum(c => (c.IsSelected.HasValue && c.IsSelected.Value) ? 1 : 0);
 

@@ -30,8 +30,7 @@ namespace DeploymentTool.ViewModel
             {
                 // Only a real change of the checkbox is written into the settings, and they are
                 // saved only when OK is pressed.
-                bool temp = Set(ref _IsDisableWarningChecked, value);
-                if (temp)
+                if (Set(ref _IsDisableWarningChecked, value))
                 {
                     UserSettings.DontShowIEWarning = value;
                 }

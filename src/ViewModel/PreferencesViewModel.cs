@@ -27,8 +27,7 @@ namespace DeploymentTool.ViewModel
             {
                 // The command's enabled state depends on both SavedBrowser and SelectedBrowser, so
                 // a change to either must re-query it.
-                bool temp = Set(ref _SavedBrowser, value);
-                if (temp)
+                if (Set(ref _SavedBrowser, value))
                 {
                     OkCommand?.RaiseCanExecuteChanged();
                 }
@@ -41,8 +40,7 @@ namespace DeploymentTool.ViewModel
             get { return _SelectedBrowser; }
             set
             {
-                bool temp = Set(ref _SelectedBrowser, value);
-                if (temp)
+                if (Set(ref _SelectedBrowser, value))
                 {
                     // Only the three known values are written back; any other enum value leaves
                     // the stored string unchanged.

@@ -150,7 +150,7 @@ namespace DeploymentTool.ViewModel.AddDevices
 
         private void ManageSelectedChannelsChangedMessage(SelectedChannelsChangedMessage obj)
         {
-            if (obj.Sender is ChannelViewModel chvm2 && chvm2.ParentDeviceVM == this)
+            if (obj.Sender is ChannelViewModel channelVm && channelVm.ParentDeviceVM == this)
             {
                 UpdateDeviceSelection();
             }
