@@ -11,7 +11,7 @@ namespace DeploymentTool.Converters
 {
     /// <summary>
     /// Picks the pending checkbox style when a device has just-selected licenses or a channel has a
-    /// changed added state. The first value is read but not used in the choice.
+    /// changed added state. The first value is not used in the choice.
     /// </summary>
     class AddDevicesIsChangedToCheckboxStyleMultiConverter : IMultiValueConverter
     {
@@ -23,7 +23,6 @@ namespace DeploymentTool.Converters
                 return Application.Current.TryFindResource("CheckBoxStyle");
             }
 
-            object hw_preferred = values[0];
             object child = values[1];
 
             if (child is DeviceViewModel)

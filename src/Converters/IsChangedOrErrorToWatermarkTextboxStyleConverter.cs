@@ -16,19 +16,19 @@ namespace DeploymentTool.Converters
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             IEnumerable<Device> selectedDevices = value as IEnumerable<Device>;
-            string swropParameter = parameter as string;
+            string propertyNamePart = parameter as string;
 
             // No selection shows the default style before any reflection runs.
             if (selectedDevices == null || selectedDevices.Count() == 0)
                 return Application.Current.TryFindResource("DefaultRadWatermarkTextBoxStyle");
 
-            var validProperty = selectedDevices?.Select(e => e.GetType().GetProperty("Is" + swropParameter + "Valid").GetValue(e, null)).Distinct();
+            var validProperty = selectedDevices?.Select(e => e.GetType().GetProperty("Is" + propertyNamePart + "Valid").GetValue(e, null)).Distinct();
             // Mixed validity across devices, or all invalid, shows the error style, which wins
             // over the pending style.
             if (validProperty.Count() != 1 || (validProperty != null && (bool)validProperty.First() == false))
                 return Application.Current.TryFindResource("ErrorRadWatermarkTextBoxStyle");
 
-            if (swropParameter == "IpAddress" && selectedDevices != null)
+            if (propertyNamePart == "IpAddress" && selectedDevices != null)
             {
                 // For IP addresses, a duplicate or an address starting with the link-local prefix
                 // constant also counts as an error.
@@ -36,7 +36,7 @@ namespace DeploymentTool.Converters
                     return Application.Current.TryFindResource("ErrorRadWatermarkTextBoxStyle");
             }
             
-            var changedProperty = selectedDevices?.Select(e => e.GetType().GetProperty("Is" + swropParameter + "Changed").GetValue(e, null)).Distinct();
+            var changedProperty = selectedDevices?.Select(e => e.GetType().GetProperty("Is" + propertyNamePart + "Changed").GetValue(e, null)).Distinct();
             // Mixed change flags, or all changed, mark the field pending.
             if (changedProperty.Count() != 1 || (changedProperty != null && (bool)changedProperty.First() == true))
                 return Application.Current.TryFindResource("PendingRadWatermarkTextBoxStyle");

@@ -16,9 +16,9 @@ namespace DeploymentTool.Converters
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             IEnumerable<Device> selectedDevices = value as IEnumerable<Device>;
-            string swropParameter = parameter as string;
+            string propertyName = parameter as string;
 
-            var property = selectedDevices?.Select(e => e.GetType().GetProperty(swropParameter).GetValue(e, null)).Distinct();
+            var property = selectedDevices?.Select(e => e.GetType().GetProperty(propertyName).GetValue(e, null)).Distinct();
 
             // A null value or an empty selection shows the plain style.
             if (property == null || property.Count() == 0)

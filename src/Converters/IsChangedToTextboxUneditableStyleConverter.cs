@@ -12,9 +12,9 @@ namespace DeploymentTool.Converters
         public object Convert(object value, Type targetType, object parameter, System.Globalization.CultureInfo culture)
         {
             IEnumerable<Device> selectedDevices = value as IEnumerable<Device>;
-            string swropParameter = parameter as string;
+            string propertyNamePart = parameter as string;
 
-            var changedProperty = selectedDevices?.Select(e => e.GetType().GetProperty("Is" + swropParameter + "Changed").GetValue(e, null)).Distinct();
+            var changedProperty = selectedDevices?.Select(e => e.GetType().GetProperty("Is" + propertyNamePart + "Changed").GetValue(e, null)).Distinct();
             // A null value or an empty selection gives the default style.
             if (changedProperty == null || changedProperty.Count() == 0)
                 return Application.Current.TryFindResource("DefaultTextBoxUneditableStyle");
