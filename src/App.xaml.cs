@@ -54,7 +54,7 @@ namespace DeploymentTool {
             CommandLineArgumentsHelper.ParseCommandLineArguments(e);
 
             ServicePointManager.Expect100Continue = false;
-            ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertficate;
+            ServicePointManager.ServerCertificateValidationCallback = ValidateServerCertificate;
             ServicePointManager.SecurityProtocol |= SecurityProtocolType.Tls12;
 
             Logger.Init("DiscoveryBrowser", Path.GetTempPath(), CommandLineArgumentsHelper.LogLevel);
@@ -163,7 +163,7 @@ namespace DeploymentTool {
                 });
         }
 
-        private bool ValidateServerCertficate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors sslPolicyErrors)
+        private bool ValidateServerCertificate(object sender, X509Certificate cert, X509Chain chain, SslPolicyErrors sslPolicyErrors)
         {
             var chainErrors = sslPolicyErrors & ~SslPolicyErrors.RemoteCertificateNameMismatch;
             if (chainErrors == SslPolicyErrors.None)

@@ -145,7 +145,7 @@ namespace DeploymentTool.Operations
             }
         }
 
-        public bool isFinishedWithErrors()
+        public bool IsFinishedWithErrors()
         {
             // A timeout counts as finishing with errors, alongside Failed.
             return (Status == OperationBaseStatus.Failed || Status == OperationBaseStatus.Timeout);

@@ -26,7 +26,7 @@ namespace DeploymentTool.Operations
         /// A zero interval makes the first tick fire as soon as the dispatcher is idle after
         /// AddOperation starts the timer.
         /// </summary>
-        TimeSpan TimeSpanZero = new TimeSpan(0, 0, 0, 0, 0);
+        TimeSpan TimeSpanZero = TimeSpan.Zero;
         /// <summary>
         /// Polling period after the first tick: 2000 ms, so a job's status advances at most once
         /// every two seconds.
@@ -147,18 +147,17 @@ namespace DeploymentTool.Operations
             {
                 // These queries are lazy, so each Any/First below re-evaluates them against the
                 // current operation states.
-                var errorOperations = saveOperation.Operations.Where(o => o.isFinishedWithErrors());
+                var errorOperations = saveOperation.Operations.Where(o => o.IsFinishedWithErrors());
                 var stoppedOperations = saveOperation.Operations.Where(o => o.IsStopped());
                 var completedOperations = saveOperation.Operations.Where(o => o.IsCompleted());
 
                 if (stoppedOperations.Any())
                 {
                     List<string> doneOpDescriptions = new List<string>();
-                    // Despite the variable name, this collects the completed operations, reported
-                    // as "done" in the abort message.
-                    foreach (OperationBase stoppedOp in completedOperations)
+                    // The completed operations are reported as "done" in the abort message.
+                    foreach (OperationBase completedOp in completedOperations)
                     {
-                        doneOpDescriptions.Add(stoppedOp.GetDescription());
+                        doneOpDescriptions.Add(completedOp.GetDescription());
                     }
 
                     // The first stopped operation is reported as the one interrupted mid-way,
@@ -195,9 +194,9 @@ namespace DeploymentTool.Operations
                 }
                 else if (errorOperations.Any())
                 {
-                    OperationBase lastOp = errorOperations.FirstOrDefault();
+                    OperationBase failedOp = errorOperations.FirstOrDefault();
                     saveOperation.Device.SetStatus(DeviceStatus.Error);
-                    saveOperation.Device.ErrorMessage = lastOp.GetErrorDescription();
+                    saveOperation.Device.ErrorMessage = failedOp.GetErrorDescription();
                     _operations.Remove(saveOperation);
                 }
                 else
@@ -224,7 +223,7 @@ namespace DeploymentTool.Operations
                 case DeviceStatus.SendingFirmware:
                     return Strings.Partial_SendingFirmware;
                 case DeviceStatus.FirmwareSent:
-                    return Strings.Partial_FirmwareSent; ;
+                    return Strings.Partial_FirmwareSent;
                 case DeviceStatus.AddingToDvr:
                     return Strings.Partial_AddingToDvr;
                 default:
@@ -609,7 +608,7 @@ namespace DeploymentTool.Operations
         public bool HasPendingUpgrade()
         {
             return _operations.Any(saveOperation => saveOperation.Operations.Any(op => op.Type == OperationType.FirmwareUpgrade
-                && !op.IsCompleted() && !op.isFinishedWithErrors() && !op.IsStopped()));
+                && !op.IsCompleted() && !op.IsFinishedWithErrors() && !op.IsStopped()));
         }
 
         public void AddOperation(SaveOperation operation)

@@ -4,7 +4,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using DeploymentTool.Connection;
 using DeploymentTool.Localization;
-using DeploymentTool.Operations;
 using DeploymentTool.Utilities;
 
 namespace DeploymentTool.Operations

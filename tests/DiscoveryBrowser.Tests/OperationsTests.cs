@@ -99,7 +99,7 @@ namespace DiscoveryBrowser.Tests
             op.CheckTimeout();
 
             Assert.Equal(expected, op.Status);
-            Assert.Equal(expected == OperationBaseStatus.Timeout, op.isFinishedWithErrors());
+            Assert.Equal(expected == OperationBaseStatus.Timeout, op.IsFinishedWithErrors());
             Assert.Equal(expected == OperationBaseStatus.Timeout ? Strings.Operation_Error_Timeout : "", op.GetErrorDescription());
         }
 
